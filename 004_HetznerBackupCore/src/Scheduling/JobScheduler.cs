@@ -19,8 +19,8 @@ namespace HetznerBackup.Core.Scheduling;
 /// <para>
 /// Missed runs: the first time a job comes up, the scheduler looks back over the gap since its last run
 /// and reports any run that was due. Whether it runs is the job's
-/// <see cref="BackupJob.MissedRunPolicy"/> — <see cref="MissedRunPolicy.RunImmediately"/> (the default)
-/// or <see cref="MissedRunPolicy.Skip"/>.
+/// <see cref="BackupJob.MissedRunPolicy"/> — <see cref="MissedRunPolicy.RunOnWake"/> (the default)
+/// or <see cref="MissedRunPolicy.SkipToNext"/>.
 /// </para>
 /// </remarks>
 public sealed class JobScheduler : IAsyncDisposable
@@ -242,7 +242,7 @@ public sealed class JobScheduler : IAsyncDisposable
         DateTimeOffset? due;
         if (missed is not null)
         {
-            if (job.MissedRunPolicy == MissedRunPolicy.RunImmediately)
+            if (job.MissedRunPolicy == MissedRunPolicy.RunOnWake)
             {
                 Serilog.Log.Information("Job {Job} missed its {Missed:u} run; running it now", job.Name, missed.Value.UtcDateTime);
                 due = now;

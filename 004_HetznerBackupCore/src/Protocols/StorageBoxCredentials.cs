@@ -1,0 +1,17 @@
+namespace HetznerBackup.Core.Protocols;
+
+/// <summary>What a probe signs in with. Holds the password in memory only; never logged.</summary>
+public sealed record StorageBoxCredentials
+{
+    public required string Host { get; init; }
+
+    public required string Username { get; init; }
+
+    /// <summary>Null or empty when the account signs in with an SSH key only.</summary>
+    public string? Password { get; init; }
+
+    public bool HasPassword => !string.IsNullOrEmpty(Password);
+
+    /// <summary>Leaves the password out, so the credentials can be logged.</summary>
+    public override string ToString() => $"{Username}@{Host}";
+}
