@@ -111,29 +111,30 @@ public static class WorkerControl
             throw new RpcException(new Status(StatusCode.Unimplemented, ""));
     }
 
-    public static void BindService(ServiceBinderBase binder, WorkerControlBase serviceImpl)
+    /// <summary>Also called with no service, to discover the methods alone.</summary>
+    public static void BindService(ServiceBinderBase binder, WorkerControlBase? serviceImpl)
     {
-        binder.AddMethod(__Method_Ping, new UnaryServerMethod<PingRequest, PingReply>(serviceImpl.Ping));
-        binder.AddMethod(__Method_ListConnections, new UnaryServerMethod<Empty, ListConnectionsReply>(serviceImpl.ListConnections));
-        binder.AddMethod(__Method_CreateConnection, new UnaryServerMethod<CreateConnectionRequest, CreateConnectionReply>(serviceImpl.CreateConnection));
-        binder.AddMethod(__Method_DeleteConnection, new UnaryServerMethod<IdRequest, Empty>(serviceImpl.DeleteConnection));
-        binder.AddMethod(__Method_ProbeProtocols, new UnaryServerMethod<ProbeProtocolsRequest, ProbeProtocolsReply>(serviceImpl.ProbeProtocols));
-        binder.AddMethod(__Method_ListJobs, new UnaryServerMethod<Empty, ListJobsReply>(serviceImpl.ListJobs));
-        binder.AddMethod(__Method_SaveJob, new UnaryServerMethod<SaveJobRequest, JobInfo>(serviceImpl.SaveJob));
-        binder.AddMethod(__Method_DeleteJob, new UnaryServerMethod<IdRequest, Empty>(serviceImpl.DeleteJob));
-        binder.AddMethod(__Method_RunJobNow, new UnaryServerMethod<RunJobNowRequest, RunJobNowReply>(serviceImpl.RunJobNow));
-        binder.AddMethod(__Method_GetArchiveInventory, new UnaryServerMethod<ArchiveInventoryRequest, ArchiveInventoryReply>(serviceImpl.GetArchiveInventory));
-        binder.AddMethod(__Method_AdoptArchives, new UnaryServerMethod<AdoptArchivesRequest, AdoptArchivesReply>(serviceImpl.AdoptArchives));
-        binder.AddMethod(__Method_CancelJob, new UnaryServerMethod<IdRequest, Empty>(serviceImpl.CancelJob));
-        binder.AddMethod(__Method_ListRuns, new UnaryServerMethod<ListRunsRequest, ListRunsReply>(serviceImpl.ListRuns));
-        binder.AddMethod(__Method_BrowseRemote, new UnaryServerMethod<BrowseRemoteRequest, BrowseRemoteReply>(serviceImpl.BrowseRemote));
-        binder.AddMethod(__Method_BrowseLocal, new UnaryServerMethod<BrowseLocalRequest, BrowseLocalReply>(serviceImpl.BrowseLocal));
-        binder.AddMethod(__Method_ListRestorePoints, new UnaryServerMethod<IdRequest, ListRestorePointsReply>(serviceImpl.ListRestorePoints));
-        binder.AddMethod(__Method_BrowseRestorePoint, new UnaryServerMethod<BrowseRestorePointRequest, BrowseRemoteReply>(serviceImpl.BrowseRestorePoint));
-        binder.AddMethod(__Method_Restore, new UnaryServerMethod<RestoreRequest, RestoreReply>(serviceImpl.Restore));
-        binder.AddMethod(__Method_GetSettings, new UnaryServerMethod<Empty, SettingsInfo>(serviceImpl.GetSettings));
-        binder.AddMethod(__Method_SetPaused, new UnaryServerMethod<SetPausedRequest, Empty>(serviceImpl.SetPaused));
-        binder.AddMethod(__Method_StreamEvents, new ServerStreamingServerMethod<Empty, WorkerEvent>(serviceImpl.StreamEvents));
+        binder.AddMethod(__Method_Ping, serviceImpl is null ? null : new UnaryServerMethod<PingRequest, PingReply>(serviceImpl.Ping));
+        binder.AddMethod(__Method_ListConnections, serviceImpl is null ? null : new UnaryServerMethod<Empty, ListConnectionsReply>(serviceImpl.ListConnections));
+        binder.AddMethod(__Method_CreateConnection, serviceImpl is null ? null : new UnaryServerMethod<CreateConnectionRequest, CreateConnectionReply>(serviceImpl.CreateConnection));
+        binder.AddMethod(__Method_DeleteConnection, serviceImpl is null ? null : new UnaryServerMethod<IdRequest, Empty>(serviceImpl.DeleteConnection));
+        binder.AddMethod(__Method_ProbeProtocols, serviceImpl is null ? null : new UnaryServerMethod<ProbeProtocolsRequest, ProbeProtocolsReply>(serviceImpl.ProbeProtocols));
+        binder.AddMethod(__Method_ListJobs, serviceImpl is null ? null : new UnaryServerMethod<Empty, ListJobsReply>(serviceImpl.ListJobs));
+        binder.AddMethod(__Method_SaveJob, serviceImpl is null ? null : new UnaryServerMethod<SaveJobRequest, JobInfo>(serviceImpl.SaveJob));
+        binder.AddMethod(__Method_DeleteJob, serviceImpl is null ? null : new UnaryServerMethod<IdRequest, Empty>(serviceImpl.DeleteJob));
+        binder.AddMethod(__Method_RunJobNow, serviceImpl is null ? null : new UnaryServerMethod<RunJobNowRequest, RunJobNowReply>(serviceImpl.RunJobNow));
+        binder.AddMethod(__Method_GetArchiveInventory, serviceImpl is null ? null : new UnaryServerMethod<ArchiveInventoryRequest, ArchiveInventoryReply>(serviceImpl.GetArchiveInventory));
+        binder.AddMethod(__Method_AdoptArchives, serviceImpl is null ? null : new UnaryServerMethod<AdoptArchivesRequest, AdoptArchivesReply>(serviceImpl.AdoptArchives));
+        binder.AddMethod(__Method_CancelJob, serviceImpl is null ? null : new UnaryServerMethod<IdRequest, Empty>(serviceImpl.CancelJob));
+        binder.AddMethod(__Method_ListRuns, serviceImpl is null ? null : new UnaryServerMethod<ListRunsRequest, ListRunsReply>(serviceImpl.ListRuns));
+        binder.AddMethod(__Method_BrowseRemote, serviceImpl is null ? null : new UnaryServerMethod<BrowseRemoteRequest, BrowseRemoteReply>(serviceImpl.BrowseRemote));
+        binder.AddMethod(__Method_BrowseLocal, serviceImpl is null ? null : new UnaryServerMethod<BrowseLocalRequest, BrowseLocalReply>(serviceImpl.BrowseLocal));
+        binder.AddMethod(__Method_ListRestorePoints, serviceImpl is null ? null : new UnaryServerMethod<IdRequest, ListRestorePointsReply>(serviceImpl.ListRestorePoints));
+        binder.AddMethod(__Method_BrowseRestorePoint, serviceImpl is null ? null : new UnaryServerMethod<BrowseRestorePointRequest, BrowseRemoteReply>(serviceImpl.BrowseRestorePoint));
+        binder.AddMethod(__Method_Restore, serviceImpl is null ? null : new UnaryServerMethod<RestoreRequest, RestoreReply>(serviceImpl.Restore));
+        binder.AddMethod(__Method_GetSettings, serviceImpl is null ? null : new UnaryServerMethod<Empty, SettingsInfo>(serviceImpl.GetSettings));
+        binder.AddMethod(__Method_SetPaused, serviceImpl is null ? null : new UnaryServerMethod<SetPausedRequest, Empty>(serviceImpl.SetPaused));
+        binder.AddMethod(__Method_StreamEvents, serviceImpl is null ? null : new ServerStreamingServerMethod<Empty, WorkerEvent>(serviceImpl.StreamEvents));
     }
 
     public class WorkerControlClient : ClientBase<WorkerControlClient>

@@ -23,8 +23,8 @@ internal static class ContractMapper
             Username = connection.Username,
             Protocol = ToWire(connection.Protocol),
             Port = connection.Port,
-            AuthMethod = connection.AuthMethod == StorageBoxAuthMethod.Key
-                ? V1.AuthMethod.Key
+            AuthMethod = connection.AuthMethod == StorageBoxAuthMethod.SshKey
+                ? V1.AuthMethod.SshKey
                 : V1.AuthMethod.Password,
             IsSubAccount = connection.IsSubAccount,
             HostKeyFingerprint = connection.HostKeyFingerprint ?? string.Empty
@@ -52,7 +52,7 @@ internal static class ContractMapper
             Enabled = job.Enabled,
             SourcePath = job.SourcePath,
             RemotePath = job.RemotePath,
-            Mode = job.Mode == JobMode.Explicit ? V1.JobMode.Explicit : V1.JobMode.Mirror,
+            Mode = job.Mode == JobMode.Versioned ? V1.JobMode.Versioned : V1.JobMode.Mirror,
             CronExpression = job.CronExpression,
             BandwidthLimitKbps = job.BandwidthLimitKbps ?? 0,
             MaxDeletePercent = job.MaxDeletePercent,
@@ -64,9 +64,9 @@ internal static class ContractMapper
             RetentionWeekly = job.ArchiveRetention.Weekly,
             RetentionMonthly = job.ArchiveRetention.Monthly,
             RetentionYearly = job.ArchiveRetention.Yearly,
-            MissedRunPolicy = job.MissedRunPolicy == MissedRunPolicy.RunAsSoonAsPossible
-                ? V1.MissedRunPolicy.RunAsSoonAsPossible
-                : V1.MissedRunPolicy.Skip,
+            MissedRunPolicy = job.MissedRunPolicy == MissedRunPolicy.RunOnWake
+                ? V1.MissedRunPolicy.RunOnWake
+                : V1.MissedRunPolicy.SkipToNext,
             ArchiveDisabledReason = job.ArchiveDisabledReason ?? string.Empty,
             IsRunning = isRunning
         };
@@ -155,7 +155,7 @@ internal static class ContractMapper
             Enabled = request.Enabled,
             SourcePath = request.SourcePath,
             RemotePath = request.RemotePath,
-            Mode = request.Mode == V1.JobMode.Explicit ? JobMode.Explicit : JobMode.Mirror,
+            Mode = request.Mode == V1.JobMode.Versioned ? JobMode.Versioned : JobMode.Mirror,
             CronExpression = request.CronExpression,
             ExclusionPatterns = request.ExclusionPatterns.Count > 0
                 ? request.ExclusionPatterns.ToArray()
@@ -166,9 +166,9 @@ internal static class ContractMapper
                 request.SourceShrinkThresholdPercent > 0 ? request.SourceShrinkThresholdPercent : 25,
             KeepDeletedFiles = request.KeepDeletedFiles,
             ArchiveRetention = ToDomain(request),
-            MissedRunPolicy = request.MissedRunPolicy == V1.MissedRunPolicy.RunAsSoonAsPossible
-                ? MissedRunPolicy.RunAsSoonAsPossible
-                : MissedRunPolicy.Skip,
+            MissedRunPolicy = request.MissedRunPolicy == V1.MissedRunPolicy.RunOnWake
+                ? MissedRunPolicy.RunOnWake
+                : MissedRunPolicy.SkipToNext,
             CreatedAt = existing?.CreatedAt ?? now,
             UpdatedAt = now
         };
@@ -176,7 +176,7 @@ internal static class ContractMapper
 
     /// <summary>
     /// Any mode other than the three named ones, including an unset mode, becomes
-    /// RemoveAfterInterval with a default of 90; RemoveAfterDays defaults to 10. Both carry GFS
+    /// Age with a default of 90; Count defaults to 10. Both carry GFS
     /// counts 7/4/12/0 that these modes do not set themselves.
     /// </summary>
     public static ArchiveRetention ToDomain(V1.SaveJobRequest request)
@@ -185,14 +185,14 @@ internal static class ContractMapper
 
         return request.RetentionMode switch
         {
-            V1.ArchiveRetentionMode.RemoveAfterDays => new ArchiveRetention(
-                ArchiveRetentionMode.RemoveAfterDays,
+            V1.ArchiveRetentionMode.Count => new ArchiveRetention(
+                ArchiveRetentionMode.Count,
                 Value: request.RetentionValue > 0 ? request.RetentionValue : 10,
                 Daily: 7, Weekly: 4, Monthly: 12, Yearly: 0),
             V1.ArchiveRetentionMode.Gfs => Gfs(request),
-            V1.ArchiveRetentionMode.Forever => ArchiveRetention.Forever,
+            V1.ArchiveRetentionMode.KeepEverything => ArchiveRetention.Forever,
             _ => new ArchiveRetention(
-                ArchiveRetentionMode.RemoveAfterInterval,
+                ArchiveRetentionMode.Age,
                 Value: request.RetentionValue > 0 ? request.RetentionValue : 90,
                 Daily: 7, Weekly: 4, Monthly: 12, Yearly: 0),
         };
@@ -221,16 +221,16 @@ internal static class ContractMapper
     }
 
     /// <summary>
-    /// Unrecognised wire protocols, including the zero value, map to RsyncDaemon.
+    /// Unrecognised wire protocols, including the zero value, map to Sftp.
     /// </summary>
     public static TransferProtocol ToDomain(V1.TransferProtocol protocol)
     {
         return protocol switch
         {
-            V1.TransferProtocol.Scp => TransferProtocol.Scp,
-            V1.TransferProtocol.Rsync => TransferProtocol.Rsync,
-            V1.TransferProtocol.Sftp => TransferProtocol.Sftp,
-            _ => TransferProtocol.RsyncDaemon
+            V1.TransferProtocol.Webdav => TransferProtocol.WebDav,
+            V1.TransferProtocol.Ftps => TransferProtocol.Ftps,
+            V1.TransferProtocol.Smb => TransferProtocol.Smb,
+            _ => TransferProtocol.Sftp
         };
     }
 
@@ -238,10 +238,10 @@ internal static class ContractMapper
     {
         return protocol switch
         {
-            TransferProtocol.Scp => V1.TransferProtocol.Scp,
-            TransferProtocol.Rsync => V1.TransferProtocol.Rsync,
-            TransferProtocol.Sftp => V1.TransferProtocol.Sftp,
-            _ => V1.TransferProtocol.RsyncDaemon,
+            TransferProtocol.WebDav => V1.TransferProtocol.Webdav,
+            TransferProtocol.Ftps => V1.TransferProtocol.Ftps,
+            TransferProtocol.Smb => V1.TransferProtocol.Smb,
+            _ => V1.TransferProtocol.Sftp,
         };
     }
 
@@ -249,44 +249,46 @@ internal static class ContractMapper
     {
         return mode switch
         {
-            ArchiveRetentionMode.RemoveAfterDays => V1.ArchiveRetentionMode.RemoveAfterDays,
+            ArchiveRetentionMode.Count => V1.ArchiveRetentionMode.Count,
             ArchiveRetentionMode.Gfs => V1.ArchiveRetentionMode.Gfs,
-            ArchiveRetentionMode.Forever => V1.ArchiveRetentionMode.Forever,
-            _ => V1.ArchiveRetentionMode.RemoveAfterInterval,
+            ArchiveRetentionMode.KeepEverything => V1.ArchiveRetentionMode.KeepEverything,
+            _ => V1.ArchiveRetentionMode.Age,
         };
     }
 
     /// <summary>
-    /// Statuses without a wire counterpart are reported as Unknown rather than throwing.
+    /// Statuses without a wire counterpart are reported as Unspecified rather than throwing.
     /// </summary>
     private static V1.JobRunStatus ToWire(JobRunStatus status)
     {
         return status switch
         {
             JobRunStatus.Running => V1.JobRunStatus.Running,
-            JobRunStatus.Succeeded => V1.JobRunStatus.Succeeded,
+            JobRunStatus.Success => V1.JobRunStatus.Success,
             JobRunStatus.Failed => V1.JobRunStatus.Failed,
             JobRunStatus.Cancelled => V1.JobRunStatus.Cancelled,
-            JobRunStatus.Skipped => V1.JobRunStatus.Skipped,
-            _ => V1.JobRunStatus.Unknown,
+            JobRunStatus.DeletionThresholdExceeded => V1.JobRunStatus.DeletionThresholdExceeded,
+            JobRunStatus.SourceCheckFailed => V1.JobRunStatus.SourceCheckFailed,
+            _ => V1.JobRunStatus.Unspecified,
         };
     }
 
     /// <summary>
-    /// Outcomes not listed are reported as NotProbed.
+    /// Outcomes not listed are reported as Unspecified.
     /// </summary>
     private static V1.ProbeOutcome ToWire(ProbeOutcome outcome)
     {
         return outcome switch
         {
-            ProbeOutcome.Supported => V1.ProbeOutcome.Supported,
-            ProbeOutcome.Refused => V1.ProbeOutcome.Refused,
-            ProbeOutcome.Filtered => V1.ProbeOutcome.Filtered,
-            ProbeOutcome.TimedOut => V1.ProbeOutcome.Timeout,
-            ProbeOutcome.NotAccepted => V1.ProbeOutcome.NotAccepted,
-            ProbeOutcome.NegotiationFailed => V1.ProbeOutcome.NegotiationFailed,
-            ProbeOutcome.Misconfigured => V1.ProbeOutcome.Misconfigured,
-            _ => V1.ProbeOutcome.NotProbed,
+            ProbeOutcome.Available => V1.ProbeOutcome.Available,
+            ProbeOutcome.AuthenticationFailed => V1.ProbeOutcome.AuthenticationFailed,
+            ProbeOutcome.HostKeyMismatch => V1.ProbeOutcome.HostKeyMismatch,
+            ProbeOutcome.DisabledOnStorageBox => V1.ProbeOutcome.DisabledOnStorageBox,
+            ProbeOutcome.BlockedByNetwork => V1.ProbeOutcome.BlockedByNetwork,
+            ProbeOutcome.CredentialsNotSupported => V1.ProbeOutcome.CredentialsNotSupported,
+            ProbeOutcome.HostNotFound => V1.ProbeOutcome.HostNotFound,
+            ProbeOutcome.Error => V1.ProbeOutcome.Error,
+            _ => V1.ProbeOutcome.Unspecified,
         };
     }
 }

@@ -3,6 +3,7 @@ using System.Threading.Channels;
 using Google.Protobuf.WellKnownTypes;
 using HetznerBackup.Contracts.V1;
 using HetznerBackup.Core.Jobs;
+using JobRunStatus = HetznerBackup.Core.Jobs.JobRunStatus;
 
 namespace HetznerBackup.Worker.Ipc;
 
@@ -135,15 +136,15 @@ public sealed class WorkerEventHub
     /// Only states that need the owner to act on something. Cancelled is the
     /// owner themselves.
     ///
-    /// SafetyStopped reads nothing like "failed": the worker stopped the run
+    /// DeletionThresholdExceeded reads nothing like "failed": the worker stopped the run
     /// on purpose to protect the destination (D34).
     /// </summary>
     private static NotificationInfo? Describe(BackupJob job, JobRun run) => run.Status switch
     {
-        JobRunStatus.Succeeded or JobRunStatus.Cancelled => null,
-        JobRunStatus.SafetyStopped => new NotificationInfo
+        JobRunStatus.Success or JobRunStatus.Cancelled => null,
+        JobRunStatus.DeletionThresholdExceeded => new NotificationInfo
         {
-            Severity = NotificationSeverity.Attention,
+            Severity = NotificationSeverity.Warning,
             Title = $"{job.Name}: backup stopped to protect your files",
             Body = $"The run wanted to delete more than the safety limit allows, " +
                    $"so it stopped after {run.FilesDeleted:N0} deletions — and those " +
@@ -151,9 +152,9 @@ public sealed class WorkerEventHub
                    "complete, then re-run and confirm.",
             JobId = job.Id.ToString("d")
         },
-        JobRunStatus.SourceRuleViolated => new NotificationInfo
+        JobRunStatus.SourceCheckFailed => new NotificationInfo
         {
-            Severity = NotificationSeverity.Attention,
+            Severity = NotificationSeverity.Warning,
             Title = $"{job.Name}: backup skipped, source looks wrong",
             Body = FirstLine(run.LogExcerpt),
             JobId = job.Id.ToString("d")

@@ -12,6 +12,12 @@ public sealed record StorageBoxCredentials
 
     public bool HasPassword => !string.IsNullOrEmpty(Password);
 
+    /// <summary>The private half of an SSH key as OpenSSH or PEM text; when set, SFTP signs in with it instead of the password.</summary>
+    public string? PrivateKey { get; init; }
+
+    /// <summary>The SSH host key fingerprint saved for this box (<c>SHA256:…</c>); a server showing another key is refused.</summary>
+    public string? ExpectedHostKeyFingerprint { get; init; }
+
     /// <summary>Leaves the password out, so the credentials can be logged.</summary>
     public override string ToString() => $"{Username}@{Host}";
 }
