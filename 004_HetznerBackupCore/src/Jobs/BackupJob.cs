@@ -45,8 +45,10 @@ public sealed record BackupJob
 
     public MissedRunPolicy MissedRunPolicy { get; init; } = MissedRunPolicy.RunOnWake;
 
-    /// <summary>Why this job cannot keep archives, when it cannot; null when it can.</summary>
-    public string? ArchiveDisabledReason { get; init; }
+    /// <summary>Why this job keeps no archive, when it keeps none; null when it does.</summary>
+    public string? ArchiveDisabledReason => Mode == JobMode.Mirror && !KeepDeletedFiles
+        ? "This mirror does not keep deleted files, so files changed or deleted in the source are not kept on the Storage Box."
+        : null;
 
     /// <summary>Also where the scheduler looks back from for missed runs while the job has never run.</summary>
     public DateTimeOffset CreatedAt { get; init; }

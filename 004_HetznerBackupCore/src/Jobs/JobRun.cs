@@ -31,6 +31,9 @@ public sealed record JobRun
     /// <summary>Files in the source when the run started; the baseline of the next run's source check.</summary>
     public long SourceFileCount { get; init; }
 
+    /// <summary>A preview: rclone reported what it would do and changed nothing.</summary>
+    public bool DryRun { get; init; }
+
     /// <summary>Whether a safety guard (delete limit, source check) stopped the run.</summary>
     public bool BlockedByGuard { get; init; }
 }

@@ -8,9 +8,8 @@ public sealed record SnapshotSummary
     /// <summary>When the run that made it finished.</summary>
     public DateTimeOffset TakenAt { get; init; }
 
+    /// <summary>Files in the source when the run started.</summary>
     public long FileCount { get; init; }
-
-    public long TotalBytes { get; init; }
 
     /// <summary>The archive folder the run filled, if it archived anything.</summary>
     public string? ArchiveFolder { get; init; }
