@@ -81,7 +81,7 @@ public sealed class UpdateService : IDisposable
             // the third argument is always true from here.
             var plan = new RestartPlan(
                 $"{Environment.UserDomainName}\\{Environment.UserName}",
-                agentInstalled: AgentRegistry.Active().Any(r => r.Kind == AgentKind.CurrentUser),
+                agentInstalled: AgentRegistry.Active().Any(r => r.Kind == AgentKind.Agent),
                 true);
 
             // Launched before shutdown is scheduled; if launching throws, the app stays open and
