@@ -128,9 +128,6 @@ public sealed class AppState : IDisposable
                 _progress.Remove(finished.JobId);
                 _ = RefreshJobsAsync();
                 break;
-            case WorkerEventKind.SettingsChanged:
-                _ = RefreshJobsAsync();
-                break;
             case WorkerEventKind.Notification when workerEvent.Notification is { } notification:
                 NotificationRaised?.Invoke(notification);
                 break;

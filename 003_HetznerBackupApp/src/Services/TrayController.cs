@@ -89,7 +89,7 @@ public sealed class TrayController : IDisposable
         // A job needs attention when its last run was blocked by a guard or ended in error; jobs
         // that never ran count as fine.
         var attention = _state.Jobs.Count(j =>
-            j.LastRun is { BlockedByGuard: true } or { Status: JobRunStatus.Error });
+            j.LastRun is { BlockedByGuard: true } or { Status: JobRunStatus.Failed });
         return attention > 0
             ? ("error", $"Hetzner Backup — {attention} job(s) need attention")
             : ("idle", "Hetzner Backup — idle");

@@ -165,7 +165,7 @@ public sealed partial class ConnectionsViewModel : ViewModelBase
                     Username = this.Username,
                     Protocol = chosen.Result.Protocol,
                     Port = chosen.Result.Port,
-                    AuthMethod = this.UseSshKey ? AuthMethod.Ssh : AuthMethod.Password,
+                    AuthMethod = this.UseSshKey ? AuthMethod.SshKey : AuthMethod.Password,
                     Password = this.Password,
                     HostKeyFingerprint = chosen.Result.HostKeyFingerprint,
                 },

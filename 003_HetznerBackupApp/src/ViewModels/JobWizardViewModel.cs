@@ -9,6 +9,10 @@ using HetznerBackup.App.Services;
 using HetznerBackup.Contracts.V1;
 using HetznerBackup.Core.Jobs;
 using HetznerBackup.Core.Scheduling;
+using ArchiveRetentionMode = HetznerBackup.Contracts.V1.ArchiveRetentionMode;
+using JobMode = HetznerBackup.Contracts.V1.JobMode;
+using JobRunStatus = HetznerBackup.Contracts.V1.JobRunStatus;
+using MissedRunPolicy = HetznerBackup.Contracts.V1.MissedRunPolicy;
 
 namespace HetznerBackup.App.ViewModels;
 
@@ -84,7 +88,7 @@ public sealed partial class JobWizardViewModel : ViewModelBase
             CronExpression = editing.CronExpression;
             ExclusionText = string.Join(Environment.NewLine, editing.ExclusionPatterns);
             KeepDeletedFiles = editing.KeepDeletedFiles;
-            RunOnWake = editing.MissedRunPolicy == MissedRunPolicy.RunOnce;
+            RunOnWake = editing.MissedRunPolicy == MissedRunPolicy.RunOnWake;
             RetentionMode = editing.RetentionMode;
             // A stored RetentionValue of zero or less leaves the default in place (90 days, 10
             // archives), so the number boxes never open on a zero. The value only fills the field
@@ -502,9 +506,9 @@ public sealed partial class JobWizardViewModel : ViewModelBase
         try
         {
             var saved = await SaveAsync();
-            // executeNow is false and preview is true, so this asks for a dry run of the job that
+            // confirmSourceShrink is false and dryRun is true, so this asks for a dry run of the job that
             // was just saved, not a real transfer.
-            var reply = await _connection.RunJobNowAsync(saved.Id, executeNow: false, preview: true);
+            var reply = await _connection.RunJobNowAsync(saved.Id, confirmSourceShrink: false, dryRun: true);
             if (!reply.Started)
             {
                 PreviewResult = reply.Reason;
@@ -553,7 +557,7 @@ public sealed partial class JobWizardViewModel : ViewModelBase
             Mode = IsVersioned ? JobMode.Versioned : JobMode.Mirror,
             CronExpression = CronExpression,
             KeepDeletedFiles = KeepDeletedFiles,
-            MissedRunPolicy = RunOnWake ? MissedRunPolicy.RunOnce : MissedRunPolicy.SkipMissed,
+            MissedRunPolicy = RunOnWake ? MissedRunPolicy.RunOnWake : MissedRunPolicy.SkipToNext,
             RetentionMode = RetentionMode,
             RetentionValue = RetentionMode == ArchiveRetentionMode.Count ? RetentionCount : RetentionDays,
             RetentionDaily = RetentionDaily,
@@ -596,11 +600,11 @@ public sealed partial class JobWizardViewModel : ViewModelBase
 
     private static string Describe(JobRunInfo run) => run.Status switch
     {
-        JobRunStatus.Complete =>
+        JobRunStatus.Success =>
             $"Would transfer {run.FilesTransferred:N0} files ({JobRowViewModel.FormatBytes(run.BytesTransferred)}) " +
             $"and delete {run.FilesDeleted:N0}. Nothing was actually changed.\n\n" +
             $"Source has {run.SourceFileCount:N0} files.",
-        JobRunStatus.SkippedSafetyLimit =>
+        JobRunStatus.DeletionThresholdExceeded =>
             "The preview stopped before it started: " + run.LogExcerpt,
         _ => $"The preview did not complete ({run.Status}).\n\n{run.LogExcerpt}",
     };

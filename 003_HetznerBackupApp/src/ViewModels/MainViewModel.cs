@@ -77,7 +77,7 @@ public sealed partial class MainViewModel : ViewModelBase, IDisposable
 
     public bool IsConnected => _state.Status.State == WorkerConnectionState.Connected;
 
-    public bool IsFaulted => _state.Status.State is WorkerConnectionState.Faulted or WorkerConnectionState.ProtocolMismatch;
+    public bool IsFaulted => _state.Status.State is WorkerConnectionState.Faulted or WorkerConnectionState.Mismatch;
 
     public bool ShowStartButton => _state.Status.State == WorkerConnectionState.NotRunning;
 
@@ -119,7 +119,7 @@ public sealed partial class MainViewModel : ViewModelBase, IDisposable
             }
 
             // Pings every 500 ms until the 15 s grace period runs out, about 30 attempts. Any
-            // reply other than NotRunning ends the wait, Faulted and ProtocolMismatch included.
+            // reply other than NotRunning ends the wait, Faulted and Mismatch included.
             var deadline = DateTime.UtcNow + StartupGracePeriod;
             while (DateTime.UtcNow < deadline)
             {

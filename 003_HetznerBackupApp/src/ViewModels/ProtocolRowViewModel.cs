@@ -31,34 +31,34 @@ public sealed partial class ProtocolRowViewModel : ViewModelBase
     /// </summary>
     public bool HasRemediation => Result.Remediation.Length > 0;
     /// <summary>
-    /// Only Ok counts as usable, even when authentication was not verified.
+    /// Only Available counts as usable, even when authentication was not verified.
     /// </summary>
-    public bool IsUsable => Result.Outcome == ProbeOutcome.Ok;
+    public bool IsUsable => Result.Outcome == ProbeOutcome.Available;
 
     // A short visual group for the row's status.
     public string StatusKind => Result.Outcome switch
     {
-        ProbeOutcome.Ok => "ok",
-        ProbeOutcome.MaintenanceDisabled => "disabled",
-        ProbeOutcome.TrustChanged => "danger",
-        ProbeOutcome.Blocked or ProbeOutcome.UnknownHost => "blocked",
+        ProbeOutcome.Available => "ok",
+        ProbeOutcome.DisabledOnStorageBox => "disabled",
+        ProbeOutcome.HostKeyMismatch => "danger",
+        ProbeOutcome.BlockedByNetwork or ProbeOutcome.HostNotFound => "blocked",
         _ => "failed",
     };
 
     /// <summary>
-    /// Ok splits on AuthenticationVerified: a probe that reached the service without a verified
+    /// Available splits on AuthenticationVerified: a probe that reached the service without a verified
     /// login reads "Reachable", not "Available". Any outcome not listed, including ones added
     /// later, falls to "Error".
     /// </summary>
     public string StatusLabel => Result.Outcome switch
     {
-        ProbeOutcome.Ok => Result.AuthenticationVerified ? "Available" : "Reachable",
-        ProbeOutcome.AuthFailed => "Login rejected",
-        ProbeOutcome.TrustChanged => "Host key changed",
-        ProbeOutcome.MaintenanceDisabled => "Off on the box",
-        ProbeOutcome.Blocked => "Blocked here",
-        ProbeOutcome.NeedsPassword => "Needs a password",
-        ProbeOutcome.UnknownHost => "Host not found",
+        ProbeOutcome.Available => Result.AuthenticationVerified ? "Available" : "Reachable",
+        ProbeOutcome.AuthenticationFailed => "Login rejected",
+        ProbeOutcome.HostKeyMismatch => "Host key changed",
+        ProbeOutcome.DisabledOnStorageBox => "Off on the box",
+        ProbeOutcome.BlockedByNetwork => "Blocked here",
+        ProbeOutcome.CredentialsNotSupported => "Needs a password",
+        ProbeOutcome.HostNotFound => "Host not found",
         _ => "Error",
     };
 }

@@ -2,14 +2,22 @@ using Avalonia.Controls;
 using Avalonia.Interactivity;
 using HetznerBackup.App.Services;
 using HetznerBackup.App.ViewModels;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace HetznerBackup.App.Views;
 
+/// <summary>
+/// The app's one window.
+/// </summary>
 public partial class MainWindow : Window
 {
     public MainWindow()
     {
         InitializeComponent();
+        DataContext = App.Services.GetRequiredService<MainViewModel>();
+        // The status bar binds to the same view model instance as the window, so both show one
+        // shared state.
+        StatusBarView.DataContext = DataContext;
     }
 
     private void OnRestoreEntryActivated(object? sender, RoutedEventArgs e)
@@ -43,5 +51,12 @@ public partial class MainWindow : Window
         win.Opened += async (_, _) => await wizard.LoadAsync();
         // ShowDialog's task is not awaited, so this method returns while the dialog is still open.
         win.ShowDialog(this);
+    }
+
+    protected override void OnClosed(System.EventArgs e)
+    {
+        // The view model is released before the base close runs.
+        (DataContext as MainViewModel)?.Dispose();
+        base.OnClosed(e);
     }
 }
