@@ -46,7 +46,7 @@ try
     runtime.Scheduler = scheduler;
 
     builder.Services.AddSingleton(new WorkerControlService(runtime, events, connections, credentials,
-        new CredentialStoreDescriptor(credentials), new ProtocolDetector(), jobs, runs, rclone, scheduler, settingsPath, scope));
+        new CredentialStoreDescriptor(credentials), new ProtocolDetector(), jobs, runs, rclone, new ArchiveStore(rclone, connections, runs), scheduler, settingsPath, scope));
 
     var app = builder.Build();
     app.MapGrpcService<WorkerControlService>();

@@ -11,6 +11,7 @@ using HetznerBackup.Core.Rclone;
 using HetznerBackup.Core.Remote;
 using HetznerBackup.Core.Scheduling;
 using HetznerBackup.Core.Security;
+using HetznerBackup.Core.Updates;
 using HetznerBackup.Worker.Ipc;
 using AuthMethod = HetznerBackup.Contracts.V1.AuthMethod;
 
@@ -31,6 +32,7 @@ public sealed class WorkerControlService : WorkerControl.WorkerControlBase
     private readonly IJobRepository _jobs;
     private readonly IJobRunRepository _runs;
     private readonly IRcloneClientProvider _rclone;
+    private readonly ArchiveStore _archives;
     private readonly JobScheduler _scheduler;
     private readonly string _settingsPath;
     private readonly IpcScope _scope;
@@ -38,7 +40,7 @@ public sealed class WorkerControlService : WorkerControl.WorkerControlBase
     public WorkerControlService(
         WorkerRuntime runtime, WorkerEventHub events, IConnectionRepository connections, ICredentialStore credentials,
         ICredentialStoreDescriptor credentialStore, IProtocolDetector detector, IJobRepository jobs, IJobRunRepository runs,
-        IRcloneClientProvider rclone, JobScheduler scheduler, string settingsPath, IpcScope scope)
+        IRcloneClientProvider rclone, ArchiveStore archives, JobScheduler scheduler, string settingsPath, IpcScope scope)
     {
         _runtime = runtime;
         _events = events;
@@ -49,6 +51,7 @@ public sealed class WorkerControlService : WorkerControl.WorkerControlBase
         _jobs = jobs;
         _runs = runs;
         _rclone = rclone;
+        _archives = archives;
         _scheduler = scheduler;
         _settingsPath = settingsPath;
         _scope = scope;
@@ -244,9 +247,130 @@ public sealed class WorkerControlService : WorkerControl.WorkerControlBase
         }
         catch (Exception exception) when (exception is not OperationCanceledException)
         {
-            reply.Error = exception is RpcException rpc ? rpc.Status.Detail : exception.Message;
+            reply.Error = Describe(exception);
         }
         return reply;
+    }
+
+    // ---- Archives and restore ----------------------------------------------
+
+    /// <summary>The archive folders on the Storage Box, and which of them retention would delete once adopted.</summary>
+    public override async Task<ArchiveInventoryReply> GetArchiveInventory(ArchiveInventoryRequest request, ServerCallContext context)
+    {
+        var reply = new ArchiveInventoryReply();
+        try
+        {
+            var job = await RequireJobAsync(request.JobId, context.CancellationToken);
+            var inventory = await _archives.GetInventoryAsync(job, context.CancellationToken);
+            reply.HasManifest = inventory.HasManifest;
+            reply.ManagedCount = inventory.Managed.Count;
+            reply.UnclaimedFolders.AddRange(inventory.Unclaimed.Select(f => f.Name));
+            var unclaimed = inventory.Unclaimed.Select(f => f.Name).ToHashSet();
+            reply.WouldDelete.AddRange(job.ArchiveRetention
+                .SelectForDeletion([.. inventory.Managed, .. inventory.Unclaimed], DateTimeOffset.UtcNow)
+                .Where(f => unclaimed.Contains(f.Name))
+                .Select(f => f.Name));
+        }
+        catch (Exception exception) when (exception is not OperationCanceledException)
+        {
+            reply.Error = Describe(exception);
+        }
+        return reply;
+    }
+
+    public override async Task<AdoptArchivesReply> AdoptArchives(AdoptArchivesRequest request, ServerCallContext context)
+    {
+        var job = await RequireJobAsync(request.JobId, context.CancellationToken);
+        var adopted = await _archives.AdoptAsync(job, context.CancellationToken);
+        return new AdoptArchivesReply
+        {
+            Adopted = adopted,
+            Message = adopted == 0
+                ? "There were no backup folders to adopt."
+                : $"Adopted {adopted} backup folder(s). The job's retention policy applies to them from its next run.",
+        };
+    }
+
+    /// <summary>The live copy and each archive folder, newest first.</summary>
+    public override async Task<ListRestorePointsReply> ListRestorePoints(IdRequest request, ServerCallContext context)
+    {
+        var reply = new ListRestorePointsReply();
+        try
+        {
+            var job = await RequireJobAsync(request.Id, context.CancellationToken);
+            reply.Points.AddRange((await _archives.ListRestorePointsAsync(job, context.CancellationToken)).Select(point => new RestorePointInfo
+            {
+                RemotePath = point.RemotePath,
+                TakenAt = Timestamp.FromDateTimeOffset(point.TakenAt),
+                Files = point.Files,
+                Bytes = point.Bytes,
+                IsLiveCopy = point.IsLiveCopy,
+                Label = point.Label,
+            }));
+        }
+        catch (Exception exception) when (exception is not OperationCanceledException)
+        {
+            reply.Error = Describe(exception);
+        }
+        return reply;
+    }
+
+    public override async Task<BrowseRemoteReply> BrowseRestorePoint(BrowseRestorePointRequest request, ServerCallContext context)
+    {
+        var reply = new BrowseRemoteReply();
+        try
+        {
+            var job = await RequireJobAsync(request.JobId, context.CancellationToken);
+            reply.Entries.AddRange((await _archives.BrowseAsync(job, request.RestorePointPath, request.RelativePath, context.CancellationToken))
+                .Select(entry => ToEntry(entry, request.RelativePath)));
+        }
+        catch (Exception exception) when (exception is not OperationCanceledException)
+        {
+            reply.Error = Describe(exception);
+        }
+        return reply;
+    }
+
+    /// <summary>Starts the copy and answers at once; a notification tells how it ended.</summary>
+    public override async Task<RestoreReply> Restore(RestoreRequest request, ServerCallContext context)
+    {
+        var job = await RequireJobAsync(request.JobId, context.CancellationToken);
+        if (string.IsNullOrWhiteSpace(request.DestinationDirectory))
+        {
+            return new RestoreReply { Message = "Choose a folder to restore into." };
+        }
+
+        var paths = request.RelativePaths.ToList();
+        _ = Task.Run(async () =>
+        {
+            var notification = new NotificationInfo { JobId = job.Id.ToString("d") };
+            try
+            {
+                using (RunLock.Acquire($"restore of \"{job.Name}\"", _scope))
+                {
+                    await _archives.RestoreAsync(job, request.RestorePointPath, paths, request.DestinationDirectory);
+                }
+                notification.Severity = NotificationSeverity.Info;
+                notification.Title = $"{job.Name}: restore finished";
+                notification.Body = $"The files are in {request.DestinationDirectory}.";
+            }
+            catch (Exception exception)
+            {
+                Serilog.Log.Error(exception, "Restore of {Job} failed", job.Name);
+                notification.Severity = NotificationSeverity.Error;
+                notification.Title = $"{job.Name}: restore failed";
+                notification.Body = Describe(exception);
+            }
+            _events.Publish(new WorkerEvent { Kind = WorkerEventKind.Notification, Notification = notification });
+        });
+
+        return new RestoreReply
+        {
+            Started = true,
+            Message = paths.Count == 0
+                ? $"Restoring the whole backup into {request.DestinationDirectory}…"
+                : $"Restoring {paths.Count} item(s) into {request.DestinationDirectory}…",
+        };
     }
 
     // ---- Settings and events -----------------------------------------------
@@ -329,6 +453,12 @@ public sealed class WorkerControlService : WorkerControl.WorkerControlBase
     private static Guid ParseId(string id) => Guid.TryParse(id, out var parsed)
         ? parsed
         : throw new RpcException(new Status(StatusCode.InvalidArgument, $"\"{id}\" is not an id."));
+
+    private async Task<BackupJob> RequireJobAsync(string id, CancellationToken cancellationToken) =>
+        await _jobs.GetAsync(ParseId(id), cancellationToken)
+        ?? throw new RpcException(new Status(StatusCode.NotFound, "That job no longer exists."));
+
+    private static string Describe(Exception exception) => exception is RpcException rpc ? rpc.Status.Detail : exception.Message;
 
     private async Task<StoredConnection> RequireConnectionAsync(string id, CancellationToken cancellationToken) =>
         await _connections.GetAsync(ParseId(id), cancellationToken)

@@ -2,7 +2,8 @@
 # Stand-in for a Hetzner Storage Box on this machine, for tests and tries; not part of the product.
 # Serves one account over SFTP (127.0.0.1:23 and :22, rclone), WebDAV with TLS (:443, rclone) and
 # FTPS (:21, pyftpdlib); nothing listens on :445, so SMB reads as switched off. TLS uses a CA of its
-# own, added to the system trust store, so the real certificate checks pass for "localhost".
+# own, added to the system trust store, so the real certificate checks pass for "localhost". Listings are
+# not cached, so what a test puts on the disk by hand shows at once.
 # Needs root (low ports, trust store).
 #   start.sh USER PASSWORD [DIR]   serve DIR (default /tmp/hb-storagebox/data) in the background
 #   stop.sh                        end it
@@ -33,10 +34,10 @@ touch "$state/authorized_keys"
 start() { nohup "$@" >>"$state/serve.log" 2>&1 & echo $! >>"$state/pids"; }
 for port in 23 22; do
   start rclone serve sftp "$data" --addr "127.0.0.1:$port" --user "$user" --pass "$pass" \
-    --authorized-keys "$state/authorized_keys" --key "$state/ssh_host_key"
+    --authorized-keys "$state/authorized_keys" --key "$state/ssh_host_key" --dir-cache-time 0s
 done
 start rclone serve webdav "$data" --addr 127.0.0.1:443 --user "$user" --pass "$pass" \
-  --cert "$state/server.crt" --key "$state/server.key"
+  --cert "$state/server.crt" --key "$state/server.key" --dir-cache-time 0s
 start /usr/bin/python3 "$here/ftps.py" "$user" "$pass" "$data" "$state/server.crt" "$state/server.key"
 
 for port in 23 22 443 21; do

@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using Google.Protobuf.WellKnownTypes;
 using Grpc.Core;
@@ -73,6 +74,103 @@ public sealed class WorkerFixture : IAsyncLifetime
         {
             Name = name, Username = User, Password = Password, Protocol = TransferProtocol.Sftp, Port = 23,
         }, Call)).Connection!;
+
+    public static SaveJobRequest Request(JobInfo job, Action<SaveJobRequest> change)
+    {
+        var request = new SaveJobRequest
+        {
+            Id = job.Id, ConnectionId = job.ConnectionId, Name = job.Name, Enabled = true, SourcePath = job.SourcePath,
+            RemotePath = job.RemotePath, Mode = job.Mode, CronExpression = job.CronExpression, KeepDeletedFiles = job.KeepDeletedFiles,
+            MaxDeletePercent = job.MaxDeletePercent, SourceShrinkThresholdPercent = job.SourceShrinkThresholdPercent,
+            BandwidthLimitKbps = job.BandwidthLimitKbps, RetentionMode = job.RetentionMode, RetentionValue = job.RetentionValue,
+        };
+        change(request);
+        return request;
+    }
+
+    /// <summary>A job on a fresh connection, a source of <paramref name="files"/> small files, and where its live copy lands.</summary>
+    public async Task<(JobInfo Job, string Source, string Remote)> SaveJobAsync(Action<SaveJobRequest> change, int files, JobMode mode = JobMode.Mirror)
+    {
+        var name = $"t-{Guid.NewGuid():N}";
+        var connection = await CreateConnectionAsync(name);
+        var source = Directory.CreateTempSubdirectory("hb-source-").FullName;
+        for (var i = 0; i < files; i++)
+        {
+            File.WriteAllText(Path.Combine(source, $"file{i}.txt"), $"content {i}");
+        }
+
+        var request = new SaveJobRequest
+        {
+            ConnectionId = connection.Id, Name = name, Enabled = true, SourcePath = source, RemotePath = $"jobs/{name}",
+            Mode = mode, CronExpression = "0 3 * * *", MissedRunPolicy = MissedRunPolicy.SkipToNext,
+        };
+        change(request);
+        var job = await Client.SaveJobAsync(request, WorkerFixture.Call);
+        var live = mode == JobMode.Versioned ? $"jobs/{name}/current" : $"jobs/{name}";
+        return (job, source, Path.Combine(WorkerFixture.StorageBoxRoot, live));
+    }
+
+    /// <summary>Starts the job and waits for the run it started to end.</summary>
+    public async Task<JobRunInfo> RunAsync(string jobId, bool dryRun = false, bool confirmShrink = false)
+    {
+        var before = (await Client.ListRunsAsync(new ListRunsRequest { JobId = jobId }, WorkerFixture.Call)).Runs.Count;
+        var reply = await Client.RunJobNowAsync(new RunJobNowRequest { Id = jobId, DryRun = dryRun, ConfirmSourceShrink = confirmShrink }, WorkerFixture.Call);
+        Assert.True(reply.Started, reply.Reason);
+        for (var attempt = 0; attempt < 300; attempt++)
+        {
+            var runs = (await Client.ListRunsAsync(new ListRunsRequest { JobId = jobId }, WorkerFixture.Call)).Runs;
+            if (runs.Count > before && runs[0].Status != JobRunStatus.Running)
+            {
+                // The scheduler frees the job's slot just after the run is recorded.
+                await Task.Delay(200);
+                return runs[0];
+            }
+            await Task.Delay(200);
+        }
+        throw new TimeoutException($"The run of {jobId} did not end.");
+    }
+
+    /// <summary>
+    /// The worker's events from now on. Returns once the subscription is live: a subscription starts when the
+    /// worker first reads for it, so the job is saved again until its JobsChanged shows on the stream.
+    /// </summary>
+    public async Task<ConcurrentQueue<WorkerEvent>> ListenAsync(JobInfo job, CancellationToken cancellationToken)
+    {
+        var events = new ConcurrentQueue<WorkerEvent>();
+        var call = Client.StreamEvents(new Empty(), cancellationToken: cancellationToken);
+        _ = Task.Run(async () =>
+        {
+            try
+            {
+                await foreach (var next in call.ResponseStream.ReadAllAsync(cancellationToken))
+                {
+                    events.Enqueue(next);
+                }
+            }
+            catch (Exception exception) when (exception is RpcException or OperationCanceledException)
+            {
+            }
+        });
+        while (!events.Any(e => e.Kind == WorkerEventKind.JobsChanged))
+        {
+            await Client.SaveJobAsync(Request(job, _ => { }), Call);
+            await Task.Delay(200, cancellationToken);
+        }
+        return events;
+    }
+
+    public static async Task<WorkerEvent> WaitForAsync(ConcurrentQueue<WorkerEvent> events, Func<WorkerEvent, bool> match)
+    {
+        for (var attempt = 0; attempt < 300; attempt++)
+        {
+            if (events.FirstOrDefault(match) is { } found)
+            {
+                return found;
+            }
+            await Task.Delay(200);
+        }
+        throw new TimeoutException("The event did not come.");
+    }
 
     public Task DisposeAsync()
     {
