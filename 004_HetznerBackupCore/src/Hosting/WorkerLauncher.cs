@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using System.Diagnostics;
+using HetznerBackup.Core.Updates;
 
 namespace HetznerBackup.Core.Hosting;
 
@@ -7,8 +8,8 @@ namespace HetznerBackup.Core.Hosting;
 public sealed record WorkerLaunchResult(bool Started, string? Error, string? ExecutablePath);
 
 /// <summary>
-/// Starts the worker program for the signed-in user. An installed copy has the worker beside the
-/// app's own executable; a build run takes it from the build tree, under
+/// Starts the worker program for the signed-in user. An installed copy (<see cref="InstallInfo"/>) has
+/// the worker beside the app's own executable; a build run takes it from the build tree, under
 /// <c>005_HetznerBackupWorkerIpc/bin/&lt;configuration&gt;/net10.0/</c> of the folder holding
 /// <c>HetznerBackup.sln</c>, the configuration being the one the caller was built in.
 /// </summary>
@@ -26,27 +27,26 @@ public static class WorkerLauncher
     {
         var apphost = WorkerName + (OperatingSystem.IsWindows() ? ".exe" : "");
         var baseDirectory = Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory);
-        var folders = new List<string> { baseDirectory };
+        var folder = InstallInfo.IsInstalled ? baseDirectory : BuildTreeFolder(baseDirectory);
+        if (folder is null)
+            return null;
 
-        // A build output lies in <project>/bin/<configuration>/<framework>.
+        return new[] { apphost, WorkerName + ".dll" }
+            .Select(name => Path.Combine(folder, name))
+            .FirstOrDefault(File.Exists);
+    }
+
+    /// <summary>
+    /// The worker's build output of the caller's configuration (a build output lies in
+    /// <c>&lt;project&gt;/bin/&lt;configuration&gt;/&lt;framework&gt;</c>); null outside a build tree.
+    /// </summary>
+    private static string? BuildTreeFolder(string baseDirectory)
+    {
         var configuration = Path.GetFileName(Path.GetDirectoryName(baseDirectory));
         for (var dir = new DirectoryInfo(baseDirectory); dir is not null && configuration is not null; dir = dir.Parent)
         {
             if (File.Exists(Path.Combine(dir.FullName, SolutionFile)))
-            {
-                folders.Add(Path.Combine(dir.FullName, WorkerProjectFolder, "bin", configuration, "net10.0"));
-                break;
-            }
-        }
-
-        foreach (var folder in folders)
-        {
-            foreach (var name in new[] { apphost, WorkerName + ".dll" })
-            {
-                var path = Path.Combine(folder, name);
-                if (File.Exists(path))
-                    return path;
-            }
+                return Path.Combine(dir.FullName, WorkerProjectFolder, "bin", configuration, "net10.0");
         }
 
         return null;
@@ -61,7 +61,7 @@ public static class WorkerLauncher
         var path = FindExecutable();
         if (path is null)
             return new WorkerLaunchResult(false,
-                $"The background service ({WorkerName}) was found neither beside this program nor in a build tree.", null);
+                $"The background service ({WorkerName}) was not found (beside this program when installed, else in the build tree).", null);
 
         var start = path.EndsWith(".dll", StringComparison.OrdinalIgnoreCase)
             ? new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet") { ArgumentList = { path } }

@@ -180,7 +180,8 @@ public sealed class AppTests(WorkerFixture worker) : IDisposable
             Assert.True(main.ShowStartButton);
 
             await main.StartWorkerCommand.ExecuteAsync(null);
-            await Until(() => main.IsConnected);
+            await Until(() => main.IsConnected || main.StatusHeadline.Contains("not start"));
+            Assert.True(main.IsConnected, main.StatusDetail);
             Assert.False(main.ShowStartButton);
             Assert.Equal(data, (await connection.GetSettingsAsync()).DataDirectory);
         }
@@ -193,7 +194,7 @@ public sealed class AppTests(WorkerFixture worker) : IDisposable
 
     private async Task<JobWizardViewModel> OpenWizardAsync(string source)
     {
-        var box = await worker.CreateConnectionAsync("app-wizard-box");
+        var box = await worker.CreateConnectionAsync("app-wizard-box-" + Guid.NewGuid().ToString("N")[..8]);
         var wizard = new JobWizardViewModel(_connection, new AppState(_connection), new Picker(source)) { Name = "app wizard" };
         await wizard.LoadAsync();
         wizard.ConnectionInfo = wizard.Connections.Single(c => c.Id == box.Id);
@@ -213,7 +214,7 @@ public sealed class AppTests(WorkerFixture worker) : IDisposable
 
     private async Task<JobInfo> SaveJobAsync()
     {
-        var box = await worker.CreateConnectionAsync("app-job-box");
+        var box = await worker.CreateConnectionAsync("app-job-box-" + Guid.NewGuid().ToString("N")[..8]);
         var id = Guid.NewGuid().ToString("N")[..8];
         return await worker.Client.SaveJobAsync(new SaveJobRequest
         {
