@@ -1,4 +1,4 @@
-using System.Text.Json;
+using HetznerBackup.Core.Storage;
 
 namespace HetznerBackup.Core.Connections;
 
@@ -8,27 +8,16 @@ namespace HetznerBackup.Core.Connections;
 /// </summary>
 public sealed class JsonConnectionRepository : IConnectionRepository
 {
-    private static readonly JsonSerializerOptions Options = new() { WriteIndented = true };
-
-    private readonly string _path;
-    private readonly SemaphoreSlim _lock = new(1, 1);
+    private readonly JsonFile<List<StoredConnection>> _file;
 
     public JsonConnectionRepository(string path)
     {
-        _path = path;
+        _file = new JsonFile<List<StoredConnection>>(path);
     }
 
     public async Task<IReadOnlyList<StoredConnection>> ListAsync(CancellationToken cancellationToken = default)
     {
-        await _lock.WaitAsync(cancellationToken).ConfigureAwait(false);
-        try
-        {
-            return await ReadAsync(cancellationToken).ConfigureAwait(false);
-        }
-        finally
-        {
-            _lock.Release();
-        }
+        return await _file.ReadAsync(cancellationToken).ConfigureAwait(false);
     }
 
     /// <summary>Null when no connection has that id.</summary>
@@ -72,34 +61,5 @@ public sealed class JsonConnectionRepository : IConnectionRepository
         return removed;
     }
 
-    private async Task ChangeAsync(Action<List<StoredConnection>> change, CancellationToken cancellationToken)
-    {
-        await _lock.WaitAsync(cancellationToken).ConfigureAwait(false);
-        try
-        {
-            var all = await ReadAsync(cancellationToken).ConfigureAwait(false);
-            change(all);
-
-            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_path))!);
-            var temporary = _path + ".tmp";
-            await File.WriteAllTextAsync(temporary, JsonSerializer.Serialize(all, Options), cancellationToken).ConfigureAwait(false);
-            File.Move(temporary, _path, overwrite: true);
-        }
-        finally
-        {
-            _lock.Release();
-        }
-    }
-
-    /// <summary>An absent file reads as no connections.</summary>
-    private async Task<List<StoredConnection>> ReadAsync(CancellationToken cancellationToken)
-    {
-        if (!File.Exists(_path))
-        {
-            return [];
-        }
-
-        await using var stream = File.OpenRead(_path);
-        return await JsonSerializer.DeserializeAsync<List<StoredConnection>>(stream, Options, cancellationToken).ConfigureAwait(false) ?? [];
-    }
+    private Task ChangeAsync(Action<List<StoredConnection>> change, CancellationToken cancellationToken) => _file.ChangeAsync(change, cancellationToken);
 }

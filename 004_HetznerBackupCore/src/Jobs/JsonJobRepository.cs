@@ -1,4 +1,4 @@
-using System.Text.Json;
+using HetznerBackup.Core.Storage;
 
 namespace HetznerBackup.Core.Jobs;
 
@@ -8,27 +8,16 @@ namespace HetznerBackup.Core.Jobs;
 /// </summary>
 public sealed class JsonJobRepository : IJobRepository
 {
-    private static readonly JsonSerializerOptions Options = new() { WriteIndented = true };
-
-    private readonly string _path;
-    private readonly SemaphoreSlim _lock = new(1, 1);
+    private readonly JsonFile<List<BackupJob>> _file;
 
     public JsonJobRepository(string path)
     {
-        _path = path;
+        _file = new JsonFile<List<BackupJob>>(path);
     }
 
     public async Task<IReadOnlyList<BackupJob>> ListAsync(CancellationToken cancellationToken = default)
     {
-        await _lock.WaitAsync(cancellationToken).ConfigureAwait(false);
-        try
-        {
-            return await ReadAsync(cancellationToken).ConfigureAwait(false);
-        }
-        finally
-        {
-            _lock.Release();
-        }
+        return await _file.ReadAsync(cancellationToken).ConfigureAwait(false);
     }
 
     /// <summary>Null when no job has that id.</summary>
@@ -65,34 +54,5 @@ public sealed class JsonJobRepository : IJobRepository
         return removed;
     }
 
-    private async Task ChangeAsync(Action<List<BackupJob>> change, CancellationToken cancellationToken)
-    {
-        await _lock.WaitAsync(cancellationToken).ConfigureAwait(false);
-        try
-        {
-            var all = await ReadAsync(cancellationToken).ConfigureAwait(false);
-            change(all);
-
-            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_path))!);
-            var temporary = _path + ".tmp";
-            await File.WriteAllTextAsync(temporary, JsonSerializer.Serialize(all, Options), cancellationToken).ConfigureAwait(false);
-            File.Move(temporary, _path, overwrite: true);
-        }
-        finally
-        {
-            _lock.Release();
-        }
-    }
-
-    /// <summary>An absent file reads as no jobs.</summary>
-    private async Task<List<BackupJob>> ReadAsync(CancellationToken cancellationToken)
-    {
-        if (!File.Exists(_path))
-        {
-            return [];
-        }
-
-        await using var stream = File.OpenRead(_path);
-        return await JsonSerializer.DeserializeAsync<List<BackupJob>>(stream, Options, cancellationToken).ConfigureAwait(false) ?? [];
-    }
+    private Task ChangeAsync(Action<List<BackupJob>> change, CancellationToken cancellationToken) => _file.ChangeAsync(change, cancellationToken);
 }

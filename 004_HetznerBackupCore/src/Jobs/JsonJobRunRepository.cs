@@ -1,4 +1,4 @@
-using System.Text.Json;
+using HetznerBackup.Core.Storage;
 
 namespace HetznerBackup.Core.Jobs;
 
@@ -9,14 +9,11 @@ namespace HetznerBackup.Core.Jobs;
 /// </summary>
 public sealed class JsonJobRunRepository : IJobRunRepository
 {
-    private static readonly JsonSerializerOptions Options = new() { WriteIndented = true };
-
-    private readonly string _path;
-    private readonly SemaphoreSlim _lock = new(1, 1);
+    private readonly JsonFile<RunDocument> _file;
 
     public JsonJobRunRepository(string path)
     {
-        _path = path;
+        _file = new JsonFile<RunDocument>(path);
     }
 
     public Task AddAsync(JobRun run, CancellationToken cancellationToken = default)
@@ -137,49 +134,9 @@ public sealed class JsonJobRunRepository : IJobRunRepository
     private static IEnumerable<JobRun> RunsOf(RunDocument document, Guid jobId)
         => document.Runs.Where(r => r.JobId == jobId).OrderByDescending(r => r.StartedAt);
 
-    private async Task<RunDocument> ReadLockedAsync(CancellationToken cancellationToken)
-    {
-        await _lock.WaitAsync(cancellationToken).ConfigureAwait(false);
-        try
-        {
-            return await ReadAsync(cancellationToken).ConfigureAwait(false);
-        }
-        finally
-        {
-            _lock.Release();
-        }
-    }
+    private Task<RunDocument> ReadLockedAsync(CancellationToken cancellationToken) => _file.ReadAsync(cancellationToken);
 
-    private async Task ChangeAsync(Action<RunDocument> change, CancellationToken cancellationToken)
-    {
-        await _lock.WaitAsync(cancellationToken).ConfigureAwait(false);
-        try
-        {
-            var document = await ReadAsync(cancellationToken).ConfigureAwait(false);
-            change(document);
-
-            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_path))!);
-            var temporary = _path + ".tmp";
-            await File.WriteAllTextAsync(temporary, JsonSerializer.Serialize(document, Options), cancellationToken).ConfigureAwait(false);
-            File.Move(temporary, _path, overwrite: true);
-        }
-        finally
-        {
-            _lock.Release();
-        }
-    }
-
-    /// <summary>An absent file reads as no runs and no entries.</summary>
-    private async Task<RunDocument> ReadAsync(CancellationToken cancellationToken)
-    {
-        if (!File.Exists(_path))
-        {
-            return new RunDocument();
-        }
-
-        await using var stream = File.OpenRead(_path);
-        return await JsonSerializer.DeserializeAsync<RunDocument>(stream, Options, cancellationToken).ConfigureAwait(false) ?? new RunDocument();
-    }
+    private Task ChangeAsync(Action<RunDocument> change, CancellationToken cancellationToken) => _file.ChangeAsync(change, cancellationToken);
 
     /// <summary>The file's content.</summary>
     private sealed class RunDocument
