@@ -37,7 +37,7 @@ try
     var runs = new JsonJobRunRepository(Path.Combine(data, "runs.json"));
     var rclone = new RcloneClientProvider(credentials);
     var executor = new JobExecutor(runs, connections, rclone, new SourceCheck(),
-        () => WorkerSettings.Load(settingsPath).BandwidthLimitBytesPerSecond);
+        () => WorkerSettings.Load(settingsPath).BandwidthLimitBytesPerSecond, scope);
     executor.RunStarted += events.PublishRunStarted;
     executor.Progress += events.PublishProgress;
     executor.RunFinished += events.PublishRunFinished;
@@ -61,7 +61,7 @@ try
         {
             try
             {
-                await scheduler.TickAsync(app.Lifetime.ApplicationStopping);
+                await runtime.TickAsync();
             }
             catch (Exception exception) when (exception is not OperationCanceledException)
             {

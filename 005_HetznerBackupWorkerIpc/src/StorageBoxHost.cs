@@ -5,14 +5,9 @@ public static class StorageBoxHost
 {
     public const string Variable = "HETZNERBACKUP_STORAGEBOX_HOST";
 
-    /// <summary>The host the request names, else the one the variable sets, else the account's own Hetzner host.</summary>
-    public static string For(string username, string? requested = null)
+    /// <summary>The host the variable sets, else the account's own Hetzner host.</summary>
+    public static string For(string username)
     {
-        if (!string.IsNullOrWhiteSpace(requested))
-        {
-            return requested;
-        }
-
         var configured = Environment.GetEnvironmentVariable(Variable);
         return string.IsNullOrWhiteSpace(configured) ? $"{username}.your-storagebox.de" : configured;
     }

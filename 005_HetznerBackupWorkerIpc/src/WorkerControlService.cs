@@ -93,7 +93,7 @@ public sealed class WorkerControlService : WorkerControl.WorkerControlBase
         var connection = new StoredConnection
         {
             Name = request.Name,
-            Host = StorageBoxHost.For(request.Username, request.Host),
+            Host = StorageBoxHost.For(request.Username),
             Username = request.Username,
             Protocol = protocol,
             Port = request.Port > 0 ? request.Port : ProtocolCatalog.ByPreference.First(t => t.Protocol == protocol).Port,
@@ -149,7 +149,7 @@ public sealed class WorkerControlService : WorkerControl.WorkerControlBase
         {
             credentials = new StorageBoxCredentials
             {
-                Host = StorageBoxHost.For(request.Username, request.Host),
+                Host = StorageBoxHost.For(request.Username),
                 Username = request.Username,
                 Password = request.Password,
             };
@@ -188,8 +188,7 @@ public sealed class WorkerControlService : WorkerControl.WorkerControlBase
             await _jobs.UpdateAsync(job, context.CancellationToken);
         }
 
-        // Not the call's token: a job that this pass starts must outlive the call.
-        await _scheduler.TickAsync(CancellationToken.None);
+        await _runtime.TickAsync();
         _events.PublishJobsChanged();
         return await ToInfoAsync(job, context.CancellationToken);
     }

@@ -80,7 +80,6 @@ public sealed partial class JobListViewModel : ViewModelBase, IDisposable
 
     partial void OnSelectedChanged(JobRowViewModel? value) => _ = LoadHistoryAsync();
 
-    [RelayCommand]
     private async Task LoadHistoryAsync()
     {
         var jobId = Selected?.Job.Id;

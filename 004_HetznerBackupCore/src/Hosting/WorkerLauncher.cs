@@ -67,7 +67,6 @@ public static class WorkerLauncher
             ? new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet") { ArgumentList = { path } }
             : new ProcessStartInfo(path);
         start.UseShellExecute = false;
-        start.WorkingDirectory = Path.GetDirectoryName(path)!;
 
         try
         {

@@ -5,13 +5,16 @@ using HetznerBackup.Core.Rclone;
 namespace HetznerBackup.Core.Jobs;
 
 /// <summary>
-/// A job's remote copies as PLAN §7 lays them out: its archive folders and their manifest, the
+/// A job's remote copies: its archive folders and their manifest, the
 /// retention applied to them, and the restore points browsed and copied back from them.
 /// </summary>
 public sealed class ArchiveStore
 {
     /// <summary>The Mirror archive root's name inside the live copy, which the sync leaves alone.</summary>
     internal const string MirrorArchiveName = ".archive";
+
+    /// <summary>One manifest change at a time, so an adoption and a run's pruning never overwrite each other.</summary>
+    private static readonly SemaphoreSlim ManifestLock = new(1, 1);
 
     private readonly IRcloneClientProvider _rclone;
     private readonly IConnectionRepository _connections;
@@ -46,15 +49,23 @@ public sealed class ArchiveStore
     public async Task<int> AdoptAsync(BackupJob job, CancellationToken cancellationToken = default)
     {
         var client = await ClientAsync(job, cancellationToken).ConfigureAwait(false);
-        var (manifest, inventory) = await ReadAsync(client, job, cancellationToken).ConfigureAwait(false);
-        if (inventory.Unclaimed.Count == 0)
+        await ManifestLock.WaitAsync(cancellationToken).ConfigureAwait(false);
+        try
         {
-            return 0;
-        }
+            var (manifest, inventory) = await ReadAsync(client, job, cancellationToken).ConfigureAwait(false);
+            if (inventory.Unclaimed.Count == 0)
+            {
+                return 0;
+            }
 
-        manifest = (manifest ?? ArchiveManifest.For(job)).WithAll(inventory.Unclaimed);
-        await client.WriteTextAsync(ManifestPath(job), manifest.ToJson(), cancellationToken).ConfigureAwait(false);
-        return inventory.Unclaimed.Count;
+            manifest = (manifest ?? ArchiveManifest.For(job)).WithAll(inventory.Unclaimed);
+            await client.WriteTextAsync(ManifestPath(job), manifest.ToJson(), cancellationToken).ConfigureAwait(false);
+            return inventory.Unclaimed.Count;
+        }
+        finally
+        {
+            ManifestLock.Release();
+        }
     }
 
     /// <summary>
@@ -65,29 +76,37 @@ public sealed class ArchiveStore
     public async Task<IReadOnlyList<ManagedFolder>> RecordAndPruneAsync(BackupJob job, string archiveFolder, CancellationToken cancellationToken = default)
     {
         var client = await ClientAsync(job, cancellationToken).ConfigureAwait(false);
-        var (manifest, inventory) = await ReadAsync(client, job, cancellationToken).ConfigureAwait(false);
-        var added = new ManagedFolder(archiveFolder, ArchiveManifest.TimestampOf(archiveFolder) ?? DateTimeOffset.UtcNow);
-        manifest = (manifest ?? ArchiveManifest.For(job)).With(added.Name, added.CreatedAt);
-
-        var managed = inventory.Managed.Any(f => f.Name == added.Name) ? inventory.Managed : [.. inventory.Managed, added];
-        var deleted = new List<ManagedFolder>();
+        await ManifestLock.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
-            foreach (var folder in job.ArchiveRetention.SelectForDeletion(managed, DateTimeOffset.UtcNow))
+            var (manifest, inventory) = await ReadAsync(client, job, cancellationToken).ConfigureAwait(false);
+            var added = new ManagedFolder(archiveFolder, ArchiveManifest.TimestampOf(archiveFolder) ?? DateTimeOffset.UtcNow);
+            manifest = (manifest ?? ArchiveManifest.For(job)).With(added.Name, added.CreatedAt);
+
+            var managed = inventory.Managed.Any(f => f.Name == added.Name) ? inventory.Managed : [.. inventory.Managed, added];
+            var deleted = new List<ManagedFolder>();
+            try
             {
-                await client.PurgeAsync(Join(ArchiveRootPath(job), folder.Name), cancellationToken).ConfigureAwait(false);
-                manifest = manifest.Without(folder.Name);
-                deleted.Add(folder);
-                await _runs.ForgetArchiveFolderAsync(folder.Name, cancellationToken).ConfigureAwait(false);
+                foreach (var folder in job.ArchiveRetention.SelectForDeletion(managed, DateTimeOffset.UtcNow))
+                {
+                    await client.PurgeAsync(Join(ArchiveRootPath(job), folder.Name), cancellationToken).ConfigureAwait(false);
+                    manifest = manifest.Without(folder.Name);
+                    deleted.Add(folder);
+                    await _runs.ForgetArchiveFolderAsync(folder.Name, cancellationToken).ConfigureAwait(false);
+                }
             }
+            finally
+            {
+                // Written even when a deletion failed, so the manifest names the new folder and no deleted one.
+                await client.WriteTextAsync(ManifestPath(job), manifest.ToJson(), CancellationToken.None).ConfigureAwait(false);
+            }
+
+            return deleted;
         }
         finally
         {
-            // Written even when a deletion failed, so the manifest names the new folder and no deleted one.
-            await client.WriteTextAsync(ManifestPath(job), manifest.ToJson(), CancellationToken.None).ConfigureAwait(false);
+            ManifestLock.Release();
         }
-
-        return deleted;
     }
 
     /// <summary>The live copy and every archive folder, managed or not, newest first, with what each holds.</summary>
@@ -124,8 +143,8 @@ public sealed class ArchiveStore
     /// <summary>The entries in a folder of a restore point, their paths relative to that folder.</summary>
     public async Task<IReadOnlyList<RemoteEntry>> BrowseAsync(BackupJob job, string restorePointPath, string relativePath, CancellationToken cancellationToken = default)
     {
-        var point = CheckPoint(job, restorePointPath);
-        var folder = CheckRelative(relativePath);
+        var point = restorePointPath.TrimEnd('/');
+        var folder = relativePath.Trim('/');
         var client = await ClientAsync(job, cancellationToken).ConfigureAwait(false);
         var entries = await client.ListAsync(Join(point, folder), recursive: false, cancellationToken).ConfigureAwait(false);
         return IsMirrorLiveCopy(job, point) && folder.Length == 0 ? [.. entries.Where(e => e.Name != MirrorArchiveName)] : entries;
@@ -137,8 +156,8 @@ public sealed class ArchiveStore
     /// </summary>
     public async Task RestoreAsync(BackupJob job, string restorePointPath, IReadOnlyList<string> relativePaths, string destinationDirectory, CancellationToken cancellationToken = default)
     {
-        var point = CheckPoint(job, restorePointPath);
-        var ticked = relativePaths.Select(CheckRelative).Where(p => p.Length > 0).Distinct().ToList();
+        var point = restorePointPath.TrimEnd('/');
+        var ticked = relativePaths.Select(p => p.Trim('/')).Where(p => p.Length > 0).Distinct().ToList();
         var client = await ClientAsync(job, cancellationToken).ConfigureAwait(false);
         Directory.CreateDirectory(destinationDirectory);
 
@@ -189,32 +208,6 @@ public sealed class ArchiveStore
     private static string ManifestPath(BackupJob job) => Join(ArchiveRootPath(job), ArchiveManifest.FileName);
 
     private static bool IsMirrorLiveCopy(BackupJob job, string point) => job.Mode == JobMode.Mirror && point == LiveCopyPath(job);
-
-    /// <summary>The restore point path, trimmed; throws <see cref="ArgumentException"/> unless it is the job's live copy or one of its archive folders.</summary>
-    private static string CheckPoint(BackupJob job, string restorePointPath)
-    {
-        var point = restorePointPath.TrimEnd('/');
-        var slash = point.LastIndexOf('/');
-        var archiveFolder = (slash < 0 ? string.Empty : point[..slash]) == ArchiveRootPath(job) && ArchiveManifest.TimestampOf(point[(slash + 1)..]) is not null;
-        if (point != LiveCopyPath(job) && !archiveFolder)
-        {
-            throw new ArgumentException($"\"{restorePointPath}\" is not a restore point of the job \"{job.Name}\".", nameof(restorePointPath));
-        }
-
-        return point;
-    }
-
-    /// <summary>A path inside a restore point, without outer slashes; throws <see cref="ArgumentException"/> when it would climb out with "..".</summary>
-    private static string CheckRelative(string relativePath)
-    {
-        var path = relativePath.Trim('/');
-        if (path.Split('/').Contains(".."))
-        {
-            throw new ArgumentException($"\"{relativePath}\" leads out of the restore point.", nameof(relativePath));
-        }
-
-        return path;
-    }
 
     private async Task<RcloneRcClient> ClientAsync(BackupJob job, CancellationToken cancellationToken)
     {

@@ -1,3 +1,4 @@
+using HetznerBackup.Contracts.Ipc;
 using System.Globalization;
 using HetznerBackup.Core.Connections;
 using HetznerBackup.Core.Rclone;
@@ -8,7 +9,7 @@ namespace HetznerBackup.Core.Jobs;
 /// <summary>
 /// Runs one job: checks the source, then has rclone sync it to the job's live copy on the Storage
 /// Box, moving replaced and deleted files into a new archive folder when the job keeps an archive
-/// (the remote layout of PLAN §7). Every run is recorded, whatever its end.
+/// (see <see cref="ArchiveStore"/> for the layout). Every run is recorded, whatever its end.
 /// </summary>
 public sealed class JobExecutor : IJobExecutor
 {
@@ -21,13 +22,15 @@ public sealed class JobExecutor : IJobExecutor
     private readonly ISourceCheck _sourceCheck;
     private readonly Func<long> _workerBandwidthLimitBytesPerSecond;
     private readonly ArchiveStore _archives;
+    private readonly IpcScope _scope;
 
     public JobExecutor(
         IJobRunRepository runs,
         IConnectionRepository connections,
         IRcloneClientProvider rclone,
         ISourceCheck sourceCheck,
-        Func<long> workerBandwidthLimitBytesPerSecond)
+        Func<long> workerBandwidthLimitBytesPerSecond,
+        IpcScope scope = IpcScope.User)
     {
         _runs = runs;
         _connections = connections;
@@ -35,6 +38,7 @@ public sealed class JobExecutor : IJobExecutor
         _sourceCheck = sourceCheck;
         _workerBandwidthLimitBytesPerSecond = workerBandwidthLimitBytesPerSecond;
         _archives = new ArchiveStore(rclone, connections, runs);
+        _scope = scope;
     }
 
     /// <summary>Raised once the run is recorded as Running.</summary>
@@ -57,7 +61,7 @@ public sealed class JobExecutor : IJobExecutor
         try
         {
             // Held while the job runs, so the updater waits instead of stopping the worker midway.
-            using var runLock = RunLock.Acquire($"job \"{job.Name}\"");
+            using var runLock = RunLock.Acquire($"job \"{job.Name}\"", _scope);
             var check = _sourceCheck.Inspect(job, await _runs.LastSuccessfulAsync(job.Id, cancellationToken).ConfigureAwait(false));
             run = run with { SourceFileCount = check.SourceFileCount };
             if (!check.CanProceed && !(options.ConfirmSourceShrink && check.Outcome == SourceCheckOutcome.Shrunk))

@@ -17,7 +17,4 @@ public sealed record StorageBoxCredentials
 
     /// <summary>The SSH host key fingerprint saved for this box (<c>SHA256:…</c>); a server showing another key is refused.</summary>
     public string? ExpectedHostKeyFingerprint { get; init; }
-
-    /// <summary>Leaves the password out, so the credentials can be logged.</summary>
-    public override string ToString() => $"{Username}@{Host}";
 }

@@ -13,15 +13,11 @@ public sealed class CronSchedule
     private readonly CronExpression _expression;
     private readonly TimeZoneInfo _timeZone;
 
-    private CronSchedule(string text, CronExpression expression, TimeZoneInfo timeZone)
+    private CronSchedule(CronExpression expression, TimeZoneInfo timeZone)
     {
-        Text = text;
         _expression = expression;
         _timeZone = timeZone;
     }
-
-    /// <summary>The expression as it was given, trimmed.</summary>
-    public string Text { get; }
 
     /// <summary>
     /// Parses <paramref name="expression"/>. On failure <paramref name="error"/> is a sentence to show
@@ -44,7 +40,7 @@ public sealed class CronSchedule
         var text = expression.Trim();
         try
         {
-            schedule = new CronSchedule(text, CronExpression.Parse(text, CronFormat.Standard), timeZone ?? TimeZoneInfo.Local);
+            schedule = new CronSchedule(CronExpression.Parse(text, CronFormat.Standard), timeZone ?? TimeZoneInfo.Local);
             error = null;
             return true;
         }
@@ -75,5 +71,4 @@ public sealed class CronSchedule
         return last > from ? last : null;
     }
 
-    public override string ToString() => Text;
 }
