@@ -1,9 +1,9 @@
+using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using HetznerBackup.App.Services;
 using HetznerBackup.Core.Deployment;
 using HetznerBackup.Core.Hosting;
-using Avalonia.Threading;
 
 namespace HetznerBackup.App.ViewModels;
 

@@ -20,7 +20,10 @@ public sealed class SystemdUserServiceInstaller : IServiceInstaller
         {
             var config = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
             if (string.IsNullOrWhiteSpace(config))
+            {
                 config = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".config");
+            }
+
             return Path.Combine(config, "systemd", "user", UnitName);
         }
     }
@@ -35,7 +38,9 @@ public sealed class SystemdUserServiceInstaller : IServiceInstaller
     public ServiceStatus GetStatus()
     {
         if (!File.Exists(UnitPath))
+        {
             return new ServiceStatus(false, false, "Not installed.");
+        }
 
         // Off the caller's thread, so a UI thread waiting here does not block the awaits inside.
         var (code, output) = Task.Run(() => Systemctl(["is-active", UnitName], CancellationToken.None)).GetAwaiter().GetResult();
@@ -65,7 +70,9 @@ public sealed class SystemdUserServiceInstaller : IServiceInstaller
         {
             var (code, output) = await Systemctl(command, cancellationToken);
             if (code != 0)
+            {
                 return new ServiceOperationResult(false, $"systemctl --user {string.Join(' ', command)} failed: {output}");
+            }
         }
 
         return new ServiceOperationResult(true, $"Installed and started {UnitName}.");
@@ -75,11 +82,16 @@ public sealed class SystemdUserServiceInstaller : IServiceInstaller
     {
         var path = UnitPath;
         if (!File.Exists(path))
+        {
             return new ServiceOperationResult(true, "The service was not installed.");
+        }
 
         var (code, output) = await Systemctl(["disable", "--now", UnitName], cancellationToken);
         if (code != 0)
+        {
             return new ServiceOperationResult(false, $"systemctl --user disable --now {UnitName} failed: {output}");
+        }
+
         File.Delete(path);
         (code, output) = await Systemctl(["daemon-reload"], cancellationToken);
         return code == 0
@@ -98,7 +110,9 @@ public sealed class SystemdUserServiceInstaller : IServiceInstaller
         };
         start.ArgumentList.Add("--user");
         foreach (var argument in arguments)
+        {
             start.ArgumentList.Add(argument);
+        }
 
         try
         {

@@ -29,7 +29,9 @@ public static class WorkerLauncher
         var baseDirectory = Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory);
         var folder = InstallInfo.IsInstalled ? baseDirectory : BuildTreeFolder(baseDirectory);
         if (folder is null)
+        {
             return null;
+        }
 
         return new[] { apphost, WorkerName + ".dll" }
             .Select(name => Path.Combine(folder, name))
@@ -46,7 +48,9 @@ public static class WorkerLauncher
         for (var dir = new DirectoryInfo(baseDirectory); dir is not null && configuration is not null; dir = dir.Parent)
         {
             if (File.Exists(Path.Combine(dir.FullName, SolutionFile)))
+            {
                 return Path.Combine(dir.FullName, WorkerProjectFolder, "bin", configuration, "net10.0");
+            }
         }
 
         return null;
@@ -60,8 +64,10 @@ public static class WorkerLauncher
     {
         var path = FindExecutable();
         if (path is null)
+        {
             return new WorkerLaunchResult(false,
                 $"The background service ({WorkerName}) was not found (beside this program when installed, else in the build tree).", null);
+        }
 
         var start = path.EndsWith(".dll", StringComparison.OrdinalIgnoreCase)
             ? new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet") { ArgumentList = { path } }

@@ -1,5 +1,5 @@
-using HetznerBackup.Contracts.Ipc;
 using System.Globalization;
+using HetznerBackup.Contracts.Ipc;
 using HetznerBackup.Core.Connections;
 using HetznerBackup.Core.Rclone;
 using HetznerBackup.Core.Updates;

@@ -49,9 +49,14 @@ public static class AgentRegistry
             {
                 var process = Process.GetProcessById(entry.Registration.ProcessId);
                 if (OperatingSystem.IsWindows())
+                {
                     process.CloseMainWindow();
+                }
                 else
+                {
                     _ = kill(process.Id, SigTerm);
+                }
+
                 running.Add((entry, process));
             }
             catch (ArgumentException)
@@ -86,7 +91,10 @@ public static class AgentRegistry
         {
             var folder = Path.Combine(dataDirectory, FolderName);
             if (!Directory.Exists(folder))
+            {
                 continue;
+            }
+
             string[] files;
             try
             {
@@ -110,9 +118,13 @@ public static class AgentRegistry
                 }
 
                 if (registration is not null && IsRunning(registration))
+                {
                     active.Add(new ActiveEntry(registration, file));
+                }
                 else
+                {
                     TryDelete(file);
+                }
             }
         }
 

@@ -49,21 +49,30 @@ public sealed class InstallerDownload
                     hash.AppendData(buffer, 0, read);
                     done += read;
                     if (length > 0)
+                    {
                         progress?.Report(Math.Min(1, (double)done / length.Value));
+                    }
                 }
             }
 
             var actual = Convert.ToHexString(hash.GetHashAndReset());
             if (!string.Equals(actual, manifest.Sha256?.Trim(), StringComparison.OrdinalIgnoreCase))
+            {
                 throw new UpdateVerificationException(
                     $"The installer's SHA-256 is {actual.ToLowerInvariant()}, but the manifest expects {manifest.Sha256}.");
+            }
 
             if (UpdateChannel.RequiresSignature)
+            {
                 throw new UpdateVerificationException(
                     $"The installer must be signed by {UpdateChannel.ExpectedPublisher}, and signatures cannot be checked on this platform.");
+            }
 
             if (!OperatingSystem.IsWindows())
+            {
                 File.SetUnixFileMode(download.Path, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            }
+
             progress?.Report(1);
             return download;
         }
@@ -78,6 +87,8 @@ public sealed class InstallerDownload
     public void Discard()
     {
         if (Directory.Exists(_directory))
+        {
             Directory.Delete(_directory, recursive: true);
+        }
     }
 }

@@ -25,16 +25,24 @@ public static class InstallerLauncher
         }
 
         if (plan.Agent)
+        {
             yield return "--restart-agent";
+        }
+
         if (plan.Ui)
+        {
             yield return "--restart-ui";
+        }
     }
 
     private static void Launch(InstallerDownload installer, IEnumerable<string> arguments)
     {
         var start = new ProcessStartInfo(installer.Path) { UseShellExecute = false };
         foreach (var argument in arguments)
+        {
             start.ArgumentList.Add(argument);
+        }
+
         using var _ = Process.Start(start) ?? throw new InvalidOperationException("The installer did not start.");
     }
 }

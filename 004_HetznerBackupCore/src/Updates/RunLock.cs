@@ -44,7 +44,10 @@ public static class RunLock
         {
             var folder = Path.Combine(dataDirectory, FolderName);
             if (!Directory.Exists(folder))
+            {
                 continue;
+            }
+
             string[] locks;
             try
             {
@@ -90,7 +93,10 @@ public static class RunLock
         {
             var activity = Check();
             if (!activity.Busy || DateTime.UtcNow >= deadline)
+            {
                 return activity;
+            }
+
             await Task.Delay(poll, cancellationToken);
         }
     }

@@ -18,7 +18,9 @@ public sealed class UpdateFeed(HttpClient http)
         currentVersion ??= BuildInfo.Version;
         using var response = await http.GetAsync(UpdateChannel.ManifestUrl, cancellationToken);
         if (response.StatusCode == HttpStatusCode.NotFound)
+        {
             return new UpdateFeedResult(false, null, currentVersion, null);
+        }
 
         response.EnsureSuccessStatusCode();
         var manifest = await response.Content.ReadFromJsonAsync<UpdateManifest>(JsonOptions, cancellationToken)
