@@ -104,14 +104,15 @@ public sealed class JobExecutor : IJobExecutor
         var archives = !mirror || job.KeepDeletedFiles;
 
         // The limit is a share of the files already in the live copy (a Mirror's archive lies inside
-        // it and is not counted); a new, empty live copy has nothing to delete and needs none.
+        // it and is not counted); a new, empty live copy has nothing to delete and needs none, and a
+        // run the owner confirmed after a stop goes through without it.
         var existing = await client.CountFilesAsync(liveCopy, cancellationToken).ConfigureAwait(false);
         if (mirror && existing > 0)
         {
             existing -= await client.CountFilesAsync(archiveRoot, cancellationToken).ConfigureAwait(false);
         }
 
-        long? maxDelete = existing > 0 ? existing * job.MaxDeletePercent / 100 : null;
+        long? maxDelete = existing > 0 && !options.ConfirmSourceShrink ? existing * job.MaxDeletePercent / 100 : null;
 
         var syncOptions = new RcloneSyncOptions
         {

@@ -43,16 +43,26 @@ public sealed class WorkerJobTests(WorkerFixture worker)
     [Fact]
     public async Task Guards_stop_a_mass_deletion_and_an_emptied_source_until_confirmed()
     {
-        var (job, source, remote) = await worker.SaveJobAsync(r => { r.MaxDeletePercent = 10; r.SourceShrinkThresholdPercent = 90; }, files: 10);
+        var (job, source, remote) = await worker.SaveJobAsync(
+            r => { r.MaxDeletePercent = 10; r.SourceShrinkThresholdPercent = 90; r.KeepDeletedFiles = true; }, files: 10);
         await worker.RunAsync(job.Id);
 
-        foreach (var file in Directory.GetFiles(source).Take(5))
+        var removed = Directory.GetFiles(source).Take(5).Select(Path.GetFileName).Order().ToArray();
+        foreach (var name in removed)
         {
-            File.Delete(file);
+            File.Delete(Path.Combine(source, name!));
         }
         var tooMany = await worker.RunAsync(job.Id);
         Assert.Equal(JobRunStatus.DeletionThresholdExceeded, tooMany.Status);
         Assert.True(tooMany.BlockedByGuard);
+
+        // Confirmed, the run goes past the limit; the one file the stopped run moved sits in its own folder.
+        var past = await worker.RunAsync(job.Id, confirmShrink: true);
+        Assert.Equal(JobRunStatus.Success, past.Status);
+        Assert.Equal(5, Directory.GetFiles(remote).Length);
+        var archived = new[] { tooMany, past }.Where(r => r.ArchiveFolder != "")
+            .SelectMany(r => Directory.GetFiles(Path.Combine(remote, ".archive", r.ArchiveFolder)));
+        Assert.Equal(removed, archived.Select(Path.GetFileName).Order());
 
         foreach (var file in Directory.GetFiles(source))
         {
@@ -60,9 +70,8 @@ public sealed class WorkerJobTests(WorkerFixture worker)
         }
         var emptied = await worker.RunAsync(job.Id);
         Assert.Equal((JobRunStatus.SourceCheckFailed, true), (emptied.Status, emptied.BlockedByGuard));
-        Assert.Equal(9, Directory.GetFiles(remote).Length);
+        Assert.Equal(5, Directory.GetFiles(remote).Length);
 
-        await Client.SaveJobAsync(WorkerFixture.Request(job, r => r.MaxDeletePercent = 100), WorkerFixture.Call);
         var confirmed = await worker.RunAsync(job.Id, confirmShrink: true);
         Assert.Equal(JobRunStatus.Success, confirmed.Status);
         Assert.Empty(Directory.GetFiles(remote));
