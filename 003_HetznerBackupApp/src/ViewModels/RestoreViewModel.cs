@@ -153,6 +153,8 @@ public sealed partial class RestoreViewModel : ViewModelBase, IDisposable
                 return;
             }
 
+            // Cleared again as the reply is filled in, so loads that overlapped list each point once.
+            Points.Clear();
             foreach (var point in reply.Points)
             {
                 Points.Add(point);
@@ -192,6 +194,7 @@ public sealed partial class RestoreViewModel : ViewModelBase, IDisposable
                 return;
             }
 
+            Entries.Clear();
             foreach (var entry in reply.Entries)
             {
                 var row = new RestoreEntryViewModel(entry);

@@ -144,6 +144,24 @@ public sealed class AppTests(WorkerFixture worker) : IDisposable
     }
 
     [AvaloniaFact]
+    public async Task Overlapping_loads_list_each_restore_point_once()
+    {
+        var job = await SaveJobAsync();
+        await worker.RunAsync(job.Id);
+        File.WriteAllText(Path.Combine(job.SourcePath, "a.txt"), "alpha, second version");
+        await worker.RunAsync(job.Id);
+        using var state = new AppState(_connection);
+        using var restore = new RestoreViewModel(state, _connection);
+        await state.RefreshJobsAsync();
+
+        restore.Job = restore.Jobs.Single(j => j.Id == job.Id);
+        await restore.LoadPointsCommand.ExecuteAsync(null);
+        await Until(() => !restore.IsBusy && restore.Entries.Count == 2);
+        Assert.Equal(2, restore.Points.Select(p => p.RemotePath).Distinct().Count());
+        Assert.Equal(2, restore.Points.Count);
+    }
+
+    [AvaloniaFact]
     public async Task Settings_pause_and_resume_and_read_the_worker_log()
     {
         var settings = new SettingsViewModel(new AppState(_connection), _connection);
