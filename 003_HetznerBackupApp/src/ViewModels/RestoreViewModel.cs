@@ -45,6 +45,10 @@ public sealed partial class RestoreViewModel : ViewModelBase, IDisposable
     private readonly AppState _state;
     private readonly WorkerConnection _connection;
 
+    // Count the loads and browses started, so a reply that a newer one has replaced is dropped.
+    private int _loads;
+    private int _browses;
+
     [ObservableProperty]
     private JobInfo? _job;
 
@@ -136,6 +140,7 @@ public sealed partial class RestoreViewModel : ViewModelBase, IDisposable
     private async Task LoadPointsAsync()
     {
         // The lists are cleared before the null check, so a null Job leaves both of them empty.
+        var load = ++_loads;
         Points.Clear();
         Entries.Clear();
         if (Job is null)
@@ -147,14 +152,17 @@ public sealed partial class RestoreViewModel : ViewModelBase, IDisposable
         try
         {
             var reply = await _connection.ListRestorePointsAsync(Job.Id);
+            if (load != _loads)
+            {
+                return;
+            }
+
             if (reply.Error.Length > 0)
             {
                 Message = reply.Error;
                 return;
             }
 
-            // Cleared again as the reply is filled in, so loads that overlapped list each point once.
-            Points.Clear();
             foreach (var point in reply.Points)
             {
                 Points.Add(point);
@@ -178,6 +186,7 @@ public sealed partial class RestoreViewModel : ViewModelBase, IDisposable
     [RelayCommand]
     private async Task BrowseAsync()
     {
+        var browse = ++_browses;
         Entries.Clear();
         if (Job is null || Point is null)
         {
@@ -188,13 +197,17 @@ public sealed partial class RestoreViewModel : ViewModelBase, IDisposable
         try
         {
             var reply = await _connection.BrowseRestorePointAsync(Job.Id, Point.RemotePath, Path);
+            if (browse != _browses)
+            {
+                return;
+            }
+
             if (reply.Error.Length > 0)
             {
                 Message = reply.Error;
                 return;
             }
 
-            Entries.Clear();
             foreach (var entry in reply.Entries)
             {
                 var row = new RestoreEntryViewModel(entry);
