@@ -119,6 +119,8 @@ public sealed class AppState : IDisposable
                 ProgressChanged?.Invoke(progress);
                 break;
             case WorkerEventKind.JobsChanged:
+            // A started run refreshes the list too, so a run this app did not start shows as running.
+            case WorkerEventKind.RunStarted:
                 // Fire-and-forget: the refresh catches its own errors, so the event loop is not
                 // held up waiting for the list.
                 _ = RefreshJobsAsync();

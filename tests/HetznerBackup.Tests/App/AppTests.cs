@@ -119,6 +119,25 @@ public sealed class AppTests(WorkerFixture worker) : IDisposable
     }
 
     [AvaloniaFact]
+    public async Task Job_list_shows_a_run_started_elsewhere_as_running_then_finished()
+    {
+        var job = await SaveJobAsync();
+        File.WriteAllBytes(Path.Combine(job.SourcePath, "big.bin"), new byte[320 * 1024]);
+        using var state = new AppState(_connection);
+        using var jobs = new JobListViewModel(state, _connection);
+        state.Start();
+        await Until(() => jobs.Rows.Any(r => r.Job.Id == job.Id));
+        JobRowViewModel Row() => jobs.Rows.Single(r => r.Job.Id == job.Id);
+        // The saved limit arrives through the event stream, so the stream is up before the run starts.
+        await worker.Client.SaveJobAsync(WorkerFixture.Request(job, r => r.BandwidthLimitKbps = 64), WorkerFixture.Call);
+        await Until(() => Row().Job.BandwidthLimitKbps == 64);
+
+        await worker.Client.RunJobNowAsync(new RunJobNowRequest { Id = job.Id }, WorkerFixture.Call);
+        await Until(() => Row().StatusLine.StartsWith("Running — "));
+        await Until(() => Row().StatusLine.Contains("Success, 3 files"));
+    }
+
+    [AvaloniaFact]
     public async Task Restore_lists_points_and_restores_a_ticked_file()
     {
         var job = await SaveJobAsync();
