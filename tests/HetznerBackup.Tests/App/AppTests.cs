@@ -280,7 +280,9 @@ public sealed class AppTests(WorkerFixture worker) : IDisposable
         {
             try
             {
-                if (File.ReadAllText($"/proc/{process.Id}/environ").Contains($"{IpcEndpoint.DataDirectoryVariable}={data}\0"))
+                // Other tests' processes started meanwhile inherit the variable too; only the worker is ended.
+                if (File.ReadAllText($"/proc/{process.Id}/cmdline").Contains("HetznerBackup.Worker")
+                    && File.ReadAllText($"/proc/{process.Id}/environ").Contains($"{IpcEndpoint.DataDirectoryVariable}={data}\0"))
                     process.Kill(entireProcessTree: true);
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException)
