@@ -139,8 +139,8 @@ public sealed partial class RestoreViewModel : ViewModelBase, IDisposable
     [RelayCommand]
     private async Task LoadPointsAsync()
     {
-        // The lists are cleared before the null check, so a null Job leaves both of them empty.
         var load = ++_loads;
+        // The lists are cleared before the null check, so a null Job leaves both of them empty.
         Points.Clear();
         Entries.Clear();
         if (Job is null)
