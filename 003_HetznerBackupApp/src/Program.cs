@@ -9,7 +9,7 @@ internal static class Program
     public static void Main(string[] args) =>
         BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);
 
-    /// <summary>Also what the XAML previewer and the headless tests build on.</summary>
+    /// <summary>Also what the XAML previewer builds on.</summary>
     public static AppBuilder BuildAvaloniaApp() =>
         AppBuilder.Configure<App>()
             .UsePlatformDetect()

@@ -11,6 +11,10 @@ public static class AppPaths
     /// <summary>The data directory of a scope; not created here.</summary>
     public static string DataDirectory(IpcScope scope) => IpcEndpoint.DataRoot(scope);
 
+    /// <summary>The user and the system data directory, once each.</summary>
+    internal static IEnumerable<string> DataDirectories() =>
+        new[] { IpcScope.User, IpcScope.LocalSystem }.Select(DataDirectory).Distinct();
+
     /// <summary>
     /// The <c>logs</c> folder under the signed-in user's data directory, where every program writes
     /// its daily log file. Not created here; the log sink creates it on first write.

@@ -36,7 +36,8 @@ try
     var jobs = new JsonJobRepository(Path.Combine(data, "jobs.json"));
     var runs = new JsonJobRunRepository(Path.Combine(data, "runs.json"));
     var rclone = new RcloneClientProvider(credentials);
-    var executor = new JobExecutor(runs, connections, rclone, new SourceCheck(),
+    var archives = new ArchiveStore(rclone, connections, runs);
+    var executor = new JobExecutor(runs, archives, new SourceCheck(),
         () => WorkerSettings.Load(settingsPath).BandwidthLimitBytesPerSecond, scope);
     executor.RunStarted += events.PublishRunStarted;
     executor.Progress += events.PublishProgress;
@@ -46,7 +47,7 @@ try
     runtime.Scheduler = scheduler;
 
     builder.Services.AddSingleton(new WorkerControlService(runtime, events, connections, credentials,
-        new CredentialStoreDescriptor(credentials), new ProtocolDetector(), jobs, runs, rclone, new ArchiveStore(rclone, connections, runs), scheduler, settingsPath, scope));
+        new CredentialStoreDescriptor(credentials), new ProtocolDetector(), jobs, runs, rclone, archives, scheduler, settingsPath, scope));
 
     var app = builder.Build();
     app.MapGrpcService<WorkerControlService>();
@@ -73,8 +74,8 @@ try
 
     Log.Information("Worker {Version} listening on {Endpoint}", BuildInfo.Version, IpcEndpoint.Describe(scope));
     await app.RunAsync();
-    await scheduler.DisposeAsync();
     await ticking.ContinueWith(_ => { });
+    await scheduler.DisposeAsync();
     return 0;
 }
 catch (Exception exception)

@@ -36,13 +36,13 @@ public sealed class JsonConnectionRepository : IConnectionRepository
 
     public Task AddAsync(StoredConnection connection, CancellationToken cancellationToken = default)
     {
-        return ChangeAsync(all => all.Add(connection), cancellationToken);
+        return _file.ChangeAsync(all => all.Add(connection), cancellationToken);
     }
 
     /// <summary>Replaces the connection with the same id; throws <see cref="KeyNotFoundException"/> when there is none.</summary>
     public Task UpdateAsync(StoredConnection connection, CancellationToken cancellationToken = default)
     {
-        return ChangeAsync(all =>
+        return _file.ChangeAsync(all =>
         {
             var index = all.FindIndex(c => c.Id == connection.Id);
             if (index < 0)
@@ -57,9 +57,7 @@ public sealed class JsonConnectionRepository : IConnectionRepository
     public async Task<bool> DeleteAsync(Guid id, CancellationToken cancellationToken = default)
     {
         var removed = false;
-        await ChangeAsync(all => removed = all.RemoveAll(c => c.Id == id) > 0, cancellationToken).ConfigureAwait(false);
+        await _file.ChangeAsync(all => removed = all.RemoveAll(c => c.Id == id) > 0, cancellationToken).ConfigureAwait(false);
         return removed;
     }
-
-    private Task ChangeAsync(Action<List<StoredConnection>> change, CancellationToken cancellationToken) => _file.ChangeAsync(change, cancellationToken);
 }

@@ -14,8 +14,7 @@ public sealed class ArchiveStore
     internal const string MirrorArchiveName = ".archive";
 
     /// <summary>One manifest change at a time, so an adoption and a run's pruning never overwrite each other.</summary>
-    private static readonly SemaphoreSlim ManifestLock = new(1, 1);
-
+    private readonly SemaphoreSlim _manifestLock = new(1, 1);
     private readonly IRcloneClientProvider _rclone;
     private readonly IConnectionRepository _connections;
     private readonly IJobRunRepository _runs;
@@ -49,7 +48,7 @@ public sealed class ArchiveStore
     public async Task<int> AdoptAsync(BackupJob job, CancellationToken cancellationToken = default)
     {
         var client = await ClientAsync(job, cancellationToken).ConfigureAwait(false);
-        await ManifestLock.WaitAsync(cancellationToken).ConfigureAwait(false);
+        await _manifestLock.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
             var (manifest, inventory) = await ReadAsync(client, job, cancellationToken).ConfigureAwait(false);
@@ -64,7 +63,7 @@ public sealed class ArchiveStore
         }
         finally
         {
-            ManifestLock.Release();
+            _manifestLock.Release();
         }
     }
 
@@ -76,7 +75,7 @@ public sealed class ArchiveStore
     public async Task<IReadOnlyList<ManagedFolder>> RecordAndPruneAsync(BackupJob job, string archiveFolder, CancellationToken cancellationToken = default)
     {
         var client = await ClientAsync(job, cancellationToken).ConfigureAwait(false);
-        await ManifestLock.WaitAsync(cancellationToken).ConfigureAwait(false);
+        await _manifestLock.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
             var (manifest, inventory) = await ReadAsync(client, job, cancellationToken).ConfigureAwait(false);
@@ -105,7 +104,7 @@ public sealed class ArchiveStore
         }
         finally
         {
-            ManifestLock.Release();
+            _manifestLock.Release();
         }
     }
 
@@ -209,7 +208,7 @@ public sealed class ArchiveStore
 
     private static bool IsMirrorLiveCopy(BackupJob job, string point) => job.Mode == JobMode.Mirror && point == LiveCopyPath(job);
 
-    private async Task<RcloneRcClient> ClientAsync(BackupJob job, CancellationToken cancellationToken)
+    internal async Task<RcloneRcClient> ClientAsync(BackupJob job, CancellationToken cancellationToken)
     {
         var connection = await _connections.GetAsync(job.ConnectionId, cancellationToken).ConfigureAwait(false)
             ?? throw new InvalidOperationException("The Storage Box connection this job uses no longer exists. Edit the job and choose one.");

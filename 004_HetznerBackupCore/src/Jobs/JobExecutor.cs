@@ -1,6 +1,5 @@
 using System.Globalization;
 using HetznerBackup.Contracts.Ipc;
-using HetznerBackup.Core.Connections;
 using HetznerBackup.Core.Rclone;
 using HetznerBackup.Core.Updates;
 
@@ -17,27 +16,22 @@ public sealed class JobExecutor : IJobExecutor
     internal const string ArchiveFolderFormat = "yyyy-MM-dd'T'HH-mm-ss-fff'Z'";
 
     private readonly IJobRunRepository _runs;
-    private readonly IConnectionRepository _connections;
-    private readonly IRcloneClientProvider _rclone;
+    private readonly ArchiveStore _archives;
     private readonly ISourceCheck _sourceCheck;
     private readonly Func<long> _workerBandwidthLimitBytesPerSecond;
-    private readonly ArchiveStore _archives;
     private readonly IpcScope _scope;
 
     public JobExecutor(
         IJobRunRepository runs,
-        IConnectionRepository connections,
-        IRcloneClientProvider rclone,
+        ArchiveStore archives,
         ISourceCheck sourceCheck,
         Func<long> workerBandwidthLimitBytesPerSecond,
-        IpcScope scope = IpcScope.User)
+        IpcScope scope)
     {
         _runs = runs;
-        _connections = connections;
-        _rclone = rclone;
+        _archives = archives;
         _sourceCheck = sourceCheck;
         _workerBandwidthLimitBytesPerSecond = workerBandwidthLimitBytesPerSecond;
-        _archives = new ArchiveStore(rclone, connections, runs);
         _scope = scope;
     }
 
@@ -93,9 +87,7 @@ public sealed class JobExecutor : IJobExecutor
 
     private async Task<JobRun> SyncAsync(BackupJob job, JobRun run, JobExecutionOptions options, CancellationToken cancellationToken)
     {
-        var connection = await _connections.GetAsync(job.ConnectionId, cancellationToken).ConfigureAwait(false)
-            ?? throw new InvalidOperationException("The Storage Box connection this job uses no longer exists. Edit the job and choose one.");
-        var client = await _rclone.GetClientAsync(connection, cancellationToken).ConfigureAwait(false);
+        var client = await _archives.ClientAsync(job, cancellationToken).ConfigureAwait(false);
 
         var mirror = job.Mode == JobMode.Mirror;
         var liveCopy = ArchiveStore.LiveCopyPath(job);

@@ -29,13 +29,13 @@ public sealed class JsonJobRepository : IJobRepository
 
     public Task AddAsync(BackupJob job, CancellationToken cancellationToken = default)
     {
-        return ChangeAsync(all => all.Add(job), cancellationToken);
+        return _file.ChangeAsync(all => all.Add(job), cancellationToken);
     }
 
     /// <summary>Replaces the job with the same id; throws <see cref="KeyNotFoundException"/> when there is none.</summary>
     public Task UpdateAsync(BackupJob job, CancellationToken cancellationToken = default)
     {
-        return ChangeAsync(all =>
+        return _file.ChangeAsync(all =>
         {
             var index = all.FindIndex(j => j.Id == job.Id);
             if (index < 0)
@@ -50,9 +50,7 @@ public sealed class JsonJobRepository : IJobRepository
     public async Task<bool> DeleteAsync(Guid id, CancellationToken cancellationToken = default)
     {
         var removed = false;
-        await ChangeAsync(all => removed = all.RemoveAll(j => j.Id == id) > 0, cancellationToken).ConfigureAwait(false);
+        await _file.ChangeAsync(all => removed = all.RemoveAll(j => j.Id == id) > 0, cancellationToken).ConfigureAwait(false);
         return removed;
     }
-
-    private Task ChangeAsync(Action<List<BackupJob>> change, CancellationToken cancellationToken) => _file.ChangeAsync(change, cancellationToken);
 }

@@ -18,13 +18,13 @@ public sealed class JsonJobRunRepository : IJobRunRepository
 
     public Task AddAsync(JobRun run, CancellationToken cancellationToken = default)
     {
-        return ChangeAsync(document => document.Runs.Add(run), cancellationToken);
+        return _file.ChangeAsync(document => document.Runs.Add(run), cancellationToken);
     }
 
     /// <summary>Replaces the run with the same id; throws <see cref="KeyNotFoundException"/> when there is none.</summary>
     public Task UpdateAsync(JobRun run, CancellationToken cancellationToken = default)
     {
-        return ChangeAsync(document =>
+        return _file.ChangeAsync(document =>
         {
             var index = document.Runs.FindIndex(r => r.Id == run.Id);
             if (index < 0)
@@ -39,33 +39,33 @@ public sealed class JsonJobRunRepository : IJobRunRepository
     /// <summary>Null when no run has that id.</summary>
     public async Task<JobRun> GetAsync(Guid id, CancellationToken cancellationToken = default)
     {
-        var document = await ReadLockedAsync(cancellationToken).ConfigureAwait(false);
+        var document = await _file.ReadAsync(cancellationToken).ConfigureAwait(false);
         return document.Runs.FirstOrDefault(r => r.Id == id)!;
     }
 
     public async Task<IReadOnlyList<JobRun>> ListForJobAsync(Guid jobId, int limit = 50, CancellationToken cancellationToken = default)
     {
-        var document = await ReadLockedAsync(cancellationToken).ConfigureAwait(false);
+        var document = await _file.ReadAsync(cancellationToken).ConfigureAwait(false);
         return RunsOf(document, jobId).Take(limit).ToList();
     }
 
     /// <summary>The newest successful run that was not a preview; null when there is none.</summary>
     public async Task<JobRun> LastSuccessfulAsync(Guid jobId, CancellationToken cancellationToken = default)
     {
-        var document = await ReadLockedAsync(cancellationToken).ConfigureAwait(false);
+        var document = await _file.ReadAsync(cancellationToken).ConfigureAwait(false);
         return RunsOf(document, jobId).FirstOrDefault(r => r.Status == JobRunStatus.Success && !r.DryRun)!;
     }
 
     /// <summary>Null when the job has never run.</summary>
     public async Task<JobRun> LastAsync(Guid jobId, CancellationToken cancellationToken = default)
     {
-        var document = await ReadLockedAsync(cancellationToken).ConfigureAwait(false);
+        var document = await _file.ReadAsync(cancellationToken).ConfigureAwait(false);
         return RunsOf(document, jobId).FirstOrDefault()!;
     }
 
     public Task AddArchiveEntriesAsync(IReadOnlyList<ArchiveEntry> entries, CancellationToken cancellationToken = default)
     {
-        return ChangeAsync(document => document.ArchiveEntries.AddRange(entries), cancellationToken);
+        return _file.ChangeAsync(document => document.ArchiveEntries.AddRange(entries), cancellationToken);
     }
 
     /// <summary>
@@ -74,7 +74,7 @@ public sealed class JsonJobRunRepository : IJobRunRepository
     /// </summary>
     public async Task<IReadOnlyList<ArchiveFolderSummary>> ListArchiveFoldersAsync(Guid jobId, CancellationToken cancellationToken = default)
     {
-        var document = await ReadLockedAsync(cancellationToken).ConfigureAwait(false);
+        var document = await _file.ReadAsync(cancellationToken).ConfigureAwait(false);
         return RunsOf(document, jobId)
             .Where(r => r.ArchiveFolder is not null)
             .DistinctBy(r => r.ArchiveFolder)
@@ -94,14 +94,14 @@ public sealed class JsonJobRunRepository : IJobRunRepository
 
     public async Task<IReadOnlyList<ArchiveEntry>> ListArchiveEntriesAsync(string archiveFolder, CancellationToken cancellationToken = default)
     {
-        var document = await ReadLockedAsync(cancellationToken).ConfigureAwait(false);
+        var document = await _file.ReadAsync(cancellationToken).ConfigureAwait(false);
         return document.ArchiveEntries.Where(e => e.ArchiveFolder == archiveFolder).ToList();
     }
 
     /// <summary>Drops the folder's entries and clears <see cref="JobRun.ArchiveFolder"/> on the runs that named it.</summary>
     public Task ForgetArchiveFolderAsync(string archiveFolder, CancellationToken cancellationToken = default)
     {
-        return ChangeAsync(document =>
+        return _file.ChangeAsync(document =>
         {
             document.ArchiveEntries.RemoveAll(e => e.ArchiveFolder == archiveFolder);
             for (var i = 0; i < document.Runs.Count; i++)
@@ -117,7 +117,7 @@ public sealed class JsonJobRunRepository : IJobRunRepository
     /// <summary>One per successful run that was not a preview, newest first.</summary>
     public async Task<IReadOnlyList<SnapshotSummary>> ListSnapshotsAsync(Guid jobId, CancellationToken cancellationToken = default)
     {
-        var document = await ReadLockedAsync(cancellationToken).ConfigureAwait(false);
+        var document = await _file.ReadAsync(cancellationToken).ConfigureAwait(false);
         return RunsOf(document, jobId)
             .Where(r => r.Status == JobRunStatus.Success && !r.DryRun)
             .Select(r => new SnapshotSummary
@@ -133,10 +133,6 @@ public sealed class JsonJobRunRepository : IJobRunRepository
     /// <summary>The job's runs, most recent first.</summary>
     private static IEnumerable<JobRun> RunsOf(RunDocument document, Guid jobId)
         => document.Runs.Where(r => r.JobId == jobId).OrderByDescending(r => r.StartedAt);
-
-    private Task<RunDocument> ReadLockedAsync(CancellationToken cancellationToken) => _file.ReadAsync(cancellationToken);
-
-    private Task ChangeAsync(Action<RunDocument> change, CancellationToken cancellationToken) => _file.ChangeAsync(change, cancellationToken);
 
     /// <summary>The file's content.</summary>
     private sealed class RunDocument

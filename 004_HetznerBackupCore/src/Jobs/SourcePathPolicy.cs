@@ -1,5 +1,3 @@
-using HetznerBackup.Contracts.Ipc;
-
 namespace HetznerBackup.Core.Jobs;
 
 /// <summary>Which local folders a job may back up.</summary>
@@ -13,20 +11,7 @@ public static class SourcePathPolicy
     /// </summary>
     public static SourcePathVerdict Check(string path)
     {
-        if (string.IsNullOrWhiteSpace(path))
-        {
-            return SourcePathVerdict.Refuse("Choose the local folder to back up.");
-        }
-
-        string full;
-        try
-        {
-            full = Normalise(path);
-        }
-        catch (Exception exception) when (exception is ArgumentException or NotSupportedException or PathTooLongException)
-        {
-            return SourcePathVerdict.Refuse("That is not a usable folder path: " + exception.Message);
-        }
+        var full = Normalise(path);
 
         var root = Path.GetPathRoot(full);
         if (!string.IsNullOrEmpty(root) && string.Equals(full, Normalise(root), Comparison))
@@ -35,9 +20,8 @@ public static class SourcePathPolicy
                 "A whole drive cannot be a backup source. Choose the folders on it that hold your files.");
         }
 
-        foreach (var scope in new[] { IpcScope.User, IpcScope.LocalSystem })
+        foreach (var data in AppPaths.DataDirectories().Select(Normalise))
         {
-            var data = Normalise(AppPaths.DataDirectory(scope));
             if (string.Equals(full, data, Comparison) || full.StartsWith(data + Path.DirectorySeparatorChar, Comparison))
             {
                 return SourcePathVerdict.Refuse(

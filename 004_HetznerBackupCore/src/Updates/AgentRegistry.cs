@@ -25,7 +25,7 @@ public static class AgentRegistry
     {
         using var process = Process.GetProcessById(processId);
         var entry = new AgentRegistration(processId, kind, $"{Environment.UserDomainName}\\{Environment.UserName}",
-            process.MainModule?.FileName ?? "", process.StartTime.ToUniversalTime());
+            process.StartTime.ToUniversalTime());
         var folder = Path.Combine(dataDirectory, FolderName);
         Directory.CreateDirectory(folder);
         var file = Path.Combine(folder, processId + ".json");
@@ -87,7 +87,7 @@ public static class AgentRegistry
     private static List<ActiveEntry> ActiveEntries()
     {
         var active = new List<ActiveEntry>();
-        foreach (var dataDirectory in RunLock.DataDirectories())
+        foreach (var dataDirectory in AppPaths.DataDirectories())
         {
             var folder = Path.Combine(dataDirectory, FolderName);
             if (!Directory.Exists(folder))

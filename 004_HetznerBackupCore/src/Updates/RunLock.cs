@@ -17,7 +17,7 @@ public static class RunLock
     /// Takes the lock for one run until the result is disposed; several runs may hold it at once.
     /// <paramref name="detail"/> names the run, e.g. <c>job "Photos"</c>.
     /// </summary>
-    public static IDisposable Acquire(string detail, IpcScope scope = IpcScope.User) =>
+    public static IDisposable Acquire(string detail, IpcScope scope) =>
         Acquire(detail, AppPaths.DataDirectory(scope));
 
     internal static IDisposable Acquire(string detail, string dataDirectory)
@@ -40,7 +40,7 @@ public static class RunLock
     public static RunActivity Check()
     {
         var details = new List<string>();
-        foreach (var dataDirectory in DataDirectories())
+        foreach (var dataDirectory in AppPaths.DataDirectories())
         {
             var folder = Path.Combine(dataDirectory, FolderName);
             if (!Directory.Exists(folder))
@@ -100,10 +100,6 @@ public static class RunLock
             await Task.Delay(poll, cancellationToken);
         }
     }
-
-    /// <summary>The user and the system data directory, once each.</summary>
-    internal static IEnumerable<string> DataDirectories() =>
-        new[] { IpcScope.User, IpcScope.LocalSystem }.Select(AppPaths.DataDirectory).Distinct();
 
     private static string ReadDetail(string stem)
     {
