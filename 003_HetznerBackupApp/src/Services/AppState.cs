@@ -19,6 +19,8 @@ public sealed class AppState : IDisposable
     private readonly Dictionary<string, ProgressInfo> _progress = new();
     private readonly CancellationTokenSource _shutdown = new();
     private Task? _eventLoop;
+    // Counts the job refreshes started, so a reply that a newer one has replaced is dropped.
+    private int _refreshes;
     public WorkerStatus Status { get; private set; } = new(WorkerConnectionState.NotRunning, "Checking background service…", string.Empty, null);
     public IReadOnlyList<JobInfo> Jobs { get; private set; } = [];
     public bool IsPaused { get; private set; }
@@ -50,11 +52,17 @@ public sealed class AppState : IDisposable
 
     public async Task RefreshJobsAsync()
     {
+        var refresh = Interlocked.Increment(ref _refreshes);
         try
         {
             var jobs = await _connection.ListJobsAsync(_shutdown.Token);
             await Dispatcher.UIThread.InvokeAsync(() =>
             {
+                if (refresh != Volatile.Read(ref _refreshes))
+                {
+                    return;
+                }
+
                 Jobs = jobs;
                 JobsChanged?.Invoke();
             });

@@ -13,6 +13,7 @@ public sealed partial class JobListViewModel : ViewModelBase, IDisposable
 
     private readonly AppState _state;
     private readonly WorkerConnection _connection;
+    private int _historyLoads;
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(HasSelection), nameof(NeedsShrinkConfirmation))]
@@ -82,6 +83,7 @@ public sealed partial class JobListViewModel : ViewModelBase, IDisposable
 
     private async Task LoadHistoryAsync()
     {
+        var load = ++_historyLoads;
         var jobId = Selected?.Job.Id;
         if (jobId is null)
         {
@@ -92,8 +94,8 @@ public sealed partial class JobListViewModel : ViewModelBase, IDisposable
         try
         {
             var runs = await _connection.ListRunsAsync(jobId, HistoryLength);
-            // A newer selection may have loaded meanwhile; only the current one's runs are shown.
-            if (Selected?.Job.Id != jobId)
+            // A newer selection or refresh may have loaded meanwhile; only the newest load's runs are shown.
+            if (load != _historyLoads)
                 return;
             History.Clear();
             foreach (var run in runs)
