@@ -1,5 +1,6 @@
 using HetznerBackup.Core;
 using HetznerBackup.Core.Diagnostics;
+using HetznerBackup.Core.Hosting;
 using HetznerBackup.Core.Updates;
 using Serilog;
 
@@ -74,7 +75,16 @@ static async Task<int> Run(string[] args)
         if (plan.User is not null)
             Log.Information("Stopped {User}'s processes (agent: {Agent}, UI: {Ui}); the installer will restart them",
                 plan.User, plan.Agent, plan.Ui);
-        InstallerLauncher.LaunchSilent(installer, logPath, plan);
+        try
+        {
+            InstallerLauncher.LaunchSilent(installer, logPath, plan);
+        }
+        catch when (plan.Agent)
+        {
+            // No installer runs to start the stopped worker again, so it starts here and backups go on.
+            Log.Information("The installer did not start; starting the background service again: {Result}", WorkerLauncher.Start());
+            throw;
+        }
         Log.Information("Installing {Version}; setup logs to {LogPath}", check.LatestVersion, logPath);
         return 0;
     }

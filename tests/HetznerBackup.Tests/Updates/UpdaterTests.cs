@@ -144,6 +144,31 @@ public sealed class UpdaterTests : IDisposable
             File.ReadAllLines(InstallerArgs));
     }
 
+    [Fact]
+    public void InstallerThatCannotStartFailsWithCode1AndTheStoppedWorkerStartsAgain()
+    {
+        var url = StartFeed("9.9.9");
+        // Not an executable: starting it fails after the agent was stopped.
+        var installer = Path.Combine(FeedDir, "installer.sh");
+        File.WriteAllText(installer, "not an installer\n");
+        var manifest = Path.Combine(FeedDir, "manifest.json");
+        File.WriteAllText(manifest, System.Text.RegularExpressions.Regex.Replace(File.ReadAllText(manifest),
+            "\"sha256\": \"[0-9a-f]+\"", $"\"sha256\": \"{Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(installer)))}\""));
+        var agent = StartAgent(AgentKind.Agent);
+
+        var (code, log) = RunUpdater(url);
+
+        Assert.Equal(1, code);
+        Assert.Contains("The installer did not start; starting the background service again", log);
+        Assert.True(agent.WaitForExit(5000));
+        var agents = Path.Combine(DataDir, "agents");
+        for (var i = 0; i < 300 && Directory.GetFiles(agents).Length == 0; i++)
+            Thread.Sleep(100);
+        var worker = System.Text.Json.JsonSerializer.Deserialize<AgentRegistration>(File.ReadAllText(Assert.Single(Directory.GetFiles(agents))))!;
+        _agents.Add(Process.GetProcessById(worker.ProcessId));
+        Assert.Equal(AgentKind.Agent, worker.Kind);
+    }
+
     public void Dispose()
     {
         Bash(Path.Combine(RepoRoot(), "stubs/update-feed/stop.sh"), FeedDir);
