@@ -27,7 +27,7 @@ public sealed partial class JobWizardViewModel : ViewModelBase
     private readonly WorkerConnection _connection;
     private readonly AppState _state;
     private readonly IFolderPicker _folders;
-    private readonly JobInfo? _editing;
+    private JobInfo? _editing;
 
     public static IReadOnlyList<string> StepTitles { get; } =
     [
@@ -568,6 +568,8 @@ public sealed partial class JobWizardViewModel : ViewModelBase
         request.ExclusionPatterns.AddRange(ExclusionPatterns);
 
         var saved = await _connection.SaveJobAsync(request);
+        // A later save in this wizard changes the saved job rather than adding another.
+        _editing = saved;
         // IsSaved is set only after the save call returns. If the job refresh then fails, the job
         // is stored even though the caller reports an error.
         IsSaved = true;

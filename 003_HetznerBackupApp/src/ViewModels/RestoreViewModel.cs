@@ -180,6 +180,7 @@ public sealed partial class RestoreViewModel : ViewModelBase, IDisposable
         finally
         {
             IsBusy = false;
+            OnPropertyChanged(nameof(CanRestore));
         }
     }
 
@@ -226,6 +227,7 @@ public sealed partial class RestoreViewModel : ViewModelBase, IDisposable
         finally
         {
             IsBusy = false;
+            OnPropertyChanged(nameof(CanRestore));
         }
     }
 

@@ -91,6 +91,10 @@ public sealed class AppTests(WorkerFixture worker) : IDisposable
         Assert.Contains("Nothing was actually changed", wizard.PreviewResult);
         // A preview changes nothing on the Storage Box.
         Assert.False(Directory.Exists(Path.Combine(WorkerFixture.StorageBoxRoot, wizard.RemotePath)));
+
+        // Saving again in the same wizard changes the saved job instead of adding another.
+        await wizard.SaveOnlyCommand.ExecuteAsync(null);
+        Assert.Single(await _connection.ListJobsAsync(), j => j.RemotePath == wizard.RemotePath);
     }
 
     [AvaloniaFact]
@@ -147,13 +151,22 @@ public sealed class AppTests(WorkerFixture worker) : IDisposable
         using var restore = new RestoreViewModel(state, _connection);
         await state.RefreshJobsAsync();
 
+        restore.Destination = Path.Combine(_temp, "restored");
+        var canRestore = new List<bool>();
+        restore.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(RestoreViewModel.CanRestore))
+                canRestore.Add(restore.CanRestore);
+        };
+
         restore.Job = restore.Jobs.Single(j => j.Id == job.Id);
-        await Until(() => restore.Entries.Count == 2);
+        await Until(() => restore.Entries.Count == 2 && !restore.IsBusy);
+        // The Restore button hears that it is enabled once the point's browse is done.
+        Assert.True(canRestore.Last());
         Assert.True(restore.Points[0].IsLiveCopy);
         Assert.Equal(["a.txt", "sub"], restore.Entries.Select(e => e.Name).Order());
         restore.Entries.Single(e => e.Name == "a.txt").IsSelected = true;
         Assert.Equal("1 item(s) ticked.", restore.SelectionSummary);
-        restore.Destination = Path.Combine(_temp, "restored");
 
         await restore.RestoreCommand.ExecuteAsync(null);
         var restored = Path.Combine(restore.Destination, "a.txt");
