@@ -70,9 +70,9 @@ public static class ProbeDiagnosis
                 return ProbeOutcome.BlockedByNetwork;
             }
 
-            // Checked after SocketException, so an IOException wrapping a socket error never
-            // reaches this branch.
-            if (current is IOException)
+            // An IOException wrapping a socket error passes on to that error, so a refused opt-in
+            // port still reads as switched off.
+            if (current is IOException && current.InnerException is not SocketException)
             {
                 return ProbeOutcome.BlockedByNetwork;   // connection reset mid-stream: usually DPI
             }

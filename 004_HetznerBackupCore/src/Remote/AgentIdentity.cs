@@ -117,10 +117,6 @@ public sealed record AgentIdentity
 
         // Refuse a persisted address that does not look like a WebSocket address before anything
         // downstream believes it, and say so in the log.
-        if (string.IsNullOrWhiteSpace(identity.EffectiveServerUrl))
-        {
-            return null;
-        }
         // Only the value from the file is checked here.
         if (!string.IsNullOrWhiteSpace(identity.ServerUrl) && !IsAcceptable(identity.ServerUrl))
         {

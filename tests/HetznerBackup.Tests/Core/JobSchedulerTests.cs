@@ -119,10 +119,17 @@ public class JobSchedulerTests
         var job = AddJob(T0.AddHours(-2));
         await scheduler.TickAsync();
 
+        // Passes before the next slot find nothing due; the 11:00 slot that falls inside the run is
+        // skipped once, however many passes follow.
+        Assert.Empty(await scheduler.TickAsync());
+        Assert.Empty(_skipped);
+        _clock.UtcNow = T0.AddMinutes(31);
+        Assert.Empty(await scheduler.TickAsync());
         Assert.Empty(await scheduler.TickAsync());
         Assert.False(await scheduler.RunNowAsync(job.Id));
 
         Assert.Equal([(job.Id, SkipReason.AlreadyRunning)], _skipped);
+        Assert.Equal(T0.AddMinutes(90), scheduler.NextDueFor(job.Id));
         Assert.Single(_executor.Started);
         _executor.ReleaseAll();
     }

@@ -18,10 +18,13 @@ public sealed class AgentIdentityTests : IDisposable
     }
 
     [Fact]
-    public void NoFileAndNoCompiledServerMeansNoIdentity()
+    public void FreshInstallWithNoServerGetsAnInstallIdThatIsSaved()
     {
-        Assert.Null(AgentIdentity.LoadOrCreate());
-        Assert.False(System.IO.File.Exists(File));
+        var identity = AgentIdentity.LoadOrCreate();
+
+        Assert.NotEqual(Guid.Empty, identity.InstallId);
+        Assert.Null(identity.EffectiveServerUrl);
+        Assert.Contains(identity.InstallId.ToString(), System.IO.File.ReadAllText(File));
     }
 
     [Fact]
