@@ -389,15 +389,13 @@ public sealed class WorkerControlService : WorkerControl.WorkerControlBase
             WorkerVersion = BuildInfo.Version,
         };
 
-        if (AgentIdentity.LoadOrCreate() is { } identity)
-        {
-            reply.Managed = identity.IsEnrolled;
-            reply.ManagementSummary = identity.IsEnrolled
-                ? $"Managed as {identity.InstallId}"
-                : $"Not enrolled (install {identity.InstallId})";
-            reply.ManagementServer = identity.EffectiveServerUrl ?? "";
-            reply.ManagementCustomer = identity.CustomerName ?? "";
-        }
+        var identity = AgentIdentity.LoadOrCreate();
+        reply.Managed = identity.IsEnrolled;
+        reply.ManagementSummary = identity.IsEnrolled
+            ? $"Managed as {identity.InstallId}"
+            : $"Not enrolled (install {identity.InstallId})";
+        reply.ManagementServer = identity.EffectiveServerUrl ?? "";
+        reply.ManagementCustomer = identity.CustomerName ?? "";
 
         return reply;
     }

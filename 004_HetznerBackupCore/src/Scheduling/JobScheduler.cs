@@ -114,10 +114,7 @@ public sealed class JobScheduler : IAsyncDisposable
                 Skipped?.Invoke(job, SkipReason.AlreadyRunning);
                 Serilog.Log.Information("Job {Job} was due but the previous run is still going; skipping", job.Name);
                 // This due time is skipped once; later passes wait for the next one.
-                if (schedule!.Next(now) is { } following)
-                {
-                    _nextDue[job.Id] = following;
-                }
+                _nextDue[job.Id] = schedule!.Next(now) ?? due.Value;
                 continue;
             }
             // A zero timeout never waits: if all slots are busy the job is reported skipped now
@@ -130,10 +127,7 @@ public sealed class JobScheduler : IAsyncDisposable
             }
 
             // The run uses up this due time, so the passes during it wait for the next one.
-            if (schedule!.Next(now) is { } next)
-            {
-                _nextDue[job.Id] = next;
-            }
+            _nextDue[job.Id] = schedule!.Next(now) ?? due.Value;
             // Start takes ownership of the slot just taken; ExecuteAsync releases it exactly once,
             // in its finally block.
             Start(job, schedule!, JobExecutionOptions.Default, cancellationToken);

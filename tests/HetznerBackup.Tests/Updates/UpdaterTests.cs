@@ -63,6 +63,13 @@ public sealed class UpdaterTests : IDisposable
         return (p.ExitCode, string.Concat(Directory.GetFiles(logs, "updater-*.log").Select(File.ReadAllText)));
     }
 
+    private void SetManifestSha256(string sha256)
+    {
+        var manifest = Path.Combine(FeedDir, "manifest.json");
+        File.WriteAllText(manifest, System.Text.RegularExpressions.Regex.Replace(
+            File.ReadAllText(manifest), "\"sha256\": \"[0-9a-f]+\"", $"\"sha256\": \"{sha256}\""));
+    }
+
     private Process StartAgent(AgentKind kind)
     {
         var sleep = Process.Start("sleep", "300");
@@ -108,9 +115,7 @@ public sealed class UpdaterTests : IDisposable
     public void MismatchedSha256IsRefusedWithCode1AndStopsAndLaunchesNothing()
     {
         var url = StartFeed("9.9.9");
-        var manifest = Path.Combine(FeedDir, "manifest.json");
-        File.WriteAllText(manifest, System.Text.RegularExpressions.Regex.Replace(
-            File.ReadAllText(manifest), "\"sha256\": \"[0-9a-f]+\"", $"\"sha256\": \"{new string('0', 64)}\""));
+        SetManifestSha256(new string('0', 64));
         var agent = StartAgent(AgentKind.Agent);
 
         var (code, log) = RunUpdater(url);
@@ -151,9 +156,7 @@ public sealed class UpdaterTests : IDisposable
         // Not an executable: starting it fails after the agent was stopped.
         var installer = Path.Combine(FeedDir, "installer.sh");
         File.WriteAllText(installer, "not an installer\n");
-        var manifest = Path.Combine(FeedDir, "manifest.json");
-        File.WriteAllText(manifest, System.Text.RegularExpressions.Regex.Replace(File.ReadAllText(manifest),
-            "\"sha256\": \"[0-9a-f]+\"", $"\"sha256\": \"{Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(installer)))}\""));
+        SetManifestSha256(Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(installer))));
         var agent = StartAgent(AgentKind.Agent);
 
         var (code, log) = RunUpdater(url);
