@@ -40,7 +40,7 @@ public sealed class WorkerFixture : IAsyncLifetime
         {
             var configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name;
             return Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../..",
-                "005_HetznerBackupWorkerIpc/bin", configuration, "net10.0/HetznerBackup.Worker.dll"));
+                "src/HetznerBackup.Worker/bin", configuration, "net10.0/HetznerBackup.Worker.dll"));
         }
     }
 

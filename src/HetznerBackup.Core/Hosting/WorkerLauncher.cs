@@ -10,13 +10,13 @@ public sealed record WorkerLaunchResult(bool Started, string? Error, string? Exe
 /// <summary>
 /// Starts the worker program for the signed-in user. An installed copy (<see cref="InstallInfo"/>) has
 /// the worker beside the app's own executable; a build run takes it from the build tree, under
-/// <c>005_HetznerBackupWorkerIpc/bin/&lt;configuration&gt;/net10.0/</c> of the folder holding
+/// <c>src/HetznerBackup.Worker/bin/&lt;configuration&gt;/net10.0/</c> of the folder holding
 /// <c>HetznerBackup.sln</c>, the configuration being the one the caller was built in.
 /// </summary>
 public static class WorkerLauncher
 {
     private const string WorkerName = "HetznerBackup.Worker";
-    private const string WorkerProjectFolder = "005_HetznerBackupWorkerIpc";
+    private const string WorkerProjectFolder = "src/HetznerBackup.Worker";
     private const string SolutionFile = "HetznerBackup.sln";
 
     /// <summary>
