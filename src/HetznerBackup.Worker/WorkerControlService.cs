@@ -27,7 +27,7 @@ public sealed class WorkerControlService : WorkerControl.WorkerControlBase
     private readonly WorkerEventHub _events;
     private readonly IConnectionRepository _connections;
     private readonly ICredentialStore _credentials;
-    private readonly ICredentialStoreDescriptor _credentialStore;
+    private readonly ICredentialStoreDescriptor _credentialStoreDescriptor;
     private readonly IProtocolDetector _detector;
     private readonly IJobRepository _jobs;
     private readonly IJobRunRepository _runs;
@@ -39,14 +39,14 @@ public sealed class WorkerControlService : WorkerControl.WorkerControlBase
 
     public WorkerControlService(
         WorkerRuntime runtime, WorkerEventHub events, IConnectionRepository connections, ICredentialStore credentials,
-        ICredentialStoreDescriptor credentialStore, IProtocolDetector detector, IJobRepository jobs, IJobRunRepository runs,
+        ICredentialStoreDescriptor credentialStoreDescriptor, IProtocolDetector detector, IJobRepository jobs, IJobRunRepository runs,
         IRcloneClientProvider rclone, ArchiveStore archives, JobScheduler scheduler, string settingsPath, IpcScope scope)
     {
         _runtime = runtime;
         _events = events;
         _connections = connections;
         _credentials = credentials;
-        _credentialStore = credentialStore;
+        _credentialStoreDescriptor = credentialStoreDescriptor;
         _detector = detector;
         _jobs = jobs;
         _runs = runs;
@@ -384,7 +384,7 @@ public sealed class WorkerControlService : WorkerControl.WorkerControlBase
             BandwidthLimitBytesPerSecond = settings.BandwidthLimitBytesPerSecond,
             DataDirectory = AppPaths.DataDirectory(_scope),
             LogDirectory = AppPaths.LogDirectory(),
-            CredentialStoreName = _credentialStore.Name,
+            CredentialStoreName = _credentialStoreDescriptor.Name,
             RcloneVersion = await RcloneRcClient.GetVersionAsync(context.CancellationToken),
             WorkerVersion = BuildInfo.Version,
         };

@@ -18,7 +18,7 @@ public sealed class AppState : IDisposable
     private readonly WorkerConnection _connection;
     private readonly Dictionary<string, ProgressInfo> _progress = new();
     private readonly CancellationTokenSource _shutdown = new();
-    private Task? _eventLoop;
+    private Task? _loops;
     // Counts the job refreshes started, so a reply that a newer one has replaced is dropped.
     private int _refreshes;
     public WorkerStatus Status { get; private set; } = new(WorkerConnectionState.NotRunning, "Checking background service…", string.Empty, null);
@@ -40,14 +40,14 @@ public sealed class AppState : IDisposable
     public void Start()
     {
         // Repeated calls are no-ops, so only one ping loop and one event stream ever run.
-        if (_eventLoop is not null)
+        if (_loops is not null)
         {
             return;
         }
 
         // The combined task finishes only when both loops end, which happens after the shutdown
         // token is cancelled.
-        _eventLoop = Task.WhenAll(PingLoopAsync(_shutdown.Token), EventLoopAsync(_shutdown.Token));
+        _loops = Task.WhenAll(PingLoopAsync(_shutdown.Token), EventLoopAsync(_shutdown.Token));
     }
 
     public async Task RefreshJobsAsync()

@@ -81,7 +81,7 @@ public sealed class UpdateService : IDisposable
             // the third argument is always true from here.
             var plan = new RestartPlan(
                 $"{Environment.UserDomainName}\\{Environment.UserName}",
-                agentInstalled: AgentRegistry.Active().Any(r => r.Kind == AgentKind.Agent),
+                agent: AgentRegistry.Active().Any(r => r.Kind == AgentKind.Agent),
                 true);
 
             // Launched before shutdown is scheduled; if launching throws, the app stays open and
@@ -109,14 +109,12 @@ public sealed class UpdateService : IDisposable
 
     private static void ShutdownForInstaller()
     {
-        Action close = () =>
+        // Give the installer a moment to launch before we release the files it is about to write.
+        DispatcherTimer.RunOnce(() =>
         {
             if (Application.Current?.ApplicationLifetime is IClassicDesktopStyleApplicationLifetime lifetime)
                 lifetime.Shutdown();
-        };
-
-        // Give the installer a moment to launch before we release the files it is about to write.
-        DispatcherTimer.RunOnce(() => close(), TimeSpan.FromSeconds(2));
+        }, TimeSpan.FromSeconds(2));
     }
 
     public void Dispose() => _http.Dispose();

@@ -43,7 +43,7 @@ public sealed partial class JobWizardViewModel : ViewModelBase
 
     [ObservableProperty] private int _step;
     [ObservableProperty] private string _name = string.Empty;
-    [ObservableProperty] private ConnectionInfo? _connectionInfo;
+    [ObservableProperty] private ConnectionInfo? _selectedConnection;
     [ObservableProperty] private string _sourcePath = string.Empty;
     [ObservableProperty] private string _remotePath = string.Empty;
     [ObservableProperty] private bool _isVersioned;
@@ -111,7 +111,7 @@ public sealed partial class JobWizardViewModel : ViewModelBase
 
     partial void OnStepChanged(int value) => RaiseStepState();
     partial void OnNameChanged(string value) => RaiseValidation();
-    partial void OnConnectionInfoChanged(ConnectionInfo? value) => RaiseValidation();
+    partial void OnSelectedConnectionChanged(ConnectionInfo? value) => RaiseValidation();
     partial void OnSourcePathChanged(string value) => RaiseValidation();
     partial void OnRemotePathChanged(string value) => RaiseValidation();
     partial void OnIsVersionedChanged(bool value) => OnPropertyChanged(nameof(ModeSummary));
@@ -225,7 +225,7 @@ public sealed partial class JobWizardViewModel : ViewModelBase
             {
                 case 0:
                     if (string.IsNullOrWhiteSpace(Name)) return "Give the job a name.";
-                    if (ConnectionInfo is null) return "Choose which Storage Box to back up to.";
+                    if (SelectedConnection is null) return "Choose which Storage Box to back up to.";
                     if (string.IsNullOrWhiteSpace(SourcePath)) return "Choose the local folder to back up.";
                     // The existence test comes before SourcePathPolicy, so the policy only ever
                     // sees a folder that is there. A null verdict counts as allowed.
@@ -350,7 +350,7 @@ public sealed partial class JobWizardViewModel : ViewModelBase
     public string ReviewSummary =>
         $"{Name}\n\n" +
         $"From:      {SourcePath}\n" +
-        $"To:        {ConnectionInfo?.Name}:{RemotePath}\n" +
+        $"To:        {SelectedConnection?.Name}:{RemotePath}\n" +
         $"Mode:      {(IsVersioned ? "Versioned" : "Mirror")}\n" +
         $"Schedule:  {CronExpression}\n" +
         $"Exclusions: {ExclusionPatterns.Count} pattern(s)\n" +
@@ -407,7 +407,7 @@ public sealed partial class JobWizardViewModel : ViewModelBase
 
             // Pre-select the box already in use, so editing a job starts where
             // the user left it rather than at Connections[0].
-            ConnectionInfo = _editing is null
+            SelectedConnection = _editing is null
                 ? Connections.FirstOrDefault()
                 : Connections.FirstOrDefault(c => c.Id == _editing.ConnectionId);
 
@@ -433,7 +433,7 @@ public sealed partial class JobWizardViewModel : ViewModelBase
     [RelayCommand]
     private async Task BrowseAsync()
     {
-        if (ConnectionInfo is null) return;
+        if (SelectedConnection is null) return;
         IsBusy = true;
         BrowseError = string.Empty;
         // The old entries are cleared before the call, so a failed browse never shows a listing
@@ -441,7 +441,7 @@ public sealed partial class JobWizardViewModel : ViewModelBase
         RemoteEntries.Clear();
         try
         {
-            var reply = await _connection.BrowseRemoteAsync(ConnectionInfo.Id, RemotePath ?? string.Empty);
+            var reply = await _connection.BrowseRemoteAsync(SelectedConnection.Id, RemotePath ?? string.Empty);
             if (reply.Error.Length > 0) { BrowseError = reply.Error; return; }
 
             foreach (var entry in reply.Entries.Where(e => e.IsDirectory))
@@ -487,7 +487,7 @@ public sealed partial class JobWizardViewModel : ViewModelBase
         // Advancing never goes beyond the last step, even if a command runs twice.
         Step = Math.Min(Step + 1, StepTitles.Count - 1);
         // Reaching the remote step loads a listing to pick from.
-        if (Step == 1 && RemoteEntries.Count == 0) _ = BrowseAsync();
+        if (ShowRemoteStep && RemoteEntries.Count == 0) _ = BrowseAsync();
     }
 
     [RelayCommand]
@@ -549,7 +549,7 @@ public sealed partial class JobWizardViewModel : ViewModelBase
         var request = new SaveJobRequest
         {
             Id = _editing?.Id ?? string.Empty,
-            ConnectionId = ConnectionInfo!.Id,
+            ConnectionId = SelectedConnection!.Id,
             Name = Name,
             Enabled = true,
             SourcePath = SourcePath,

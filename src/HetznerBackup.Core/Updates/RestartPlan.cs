@@ -4,11 +4,11 @@ namespace HetznerBackup.Core.Updates;
 /// What the installer starts again when it is done: the <see cref="User"/> whose programs were
 /// stopped (null when none), and whether that user's agent and UI run again.
 /// </summary>
-public sealed class RestartPlan(string? user, bool agentInstalled, bool ui)
+public sealed class RestartPlan(string? user, bool agent, bool ui)
 {
     public string? User { get; } = user;
 
-    public bool Agent { get; } = agentInstalled;
+    public bool Agent { get; } = agent;
 
     public bool Ui { get; } = ui;
 

@@ -247,7 +247,7 @@ public sealed class AppTests(WorkerFixture worker) : IDisposable
         var box = await worker.CreateConnectionAsync("app-wizard-box-" + Guid.NewGuid().ToString("N")[..8]);
         var wizard = new JobWizardViewModel(_connection, new AppState(_connection), new Picker(source)) { Name = "app wizard" };
         await wizard.LoadAsync();
-        wizard.ConnectionInfo = wizard.Connections.Single(c => c.Id == box.Id);
+        wizard.SelectedConnection = wizard.Connections.Single(c => c.Id == box.Id);
         await wizard.PickSourceCommand.ExecuteAsync(null);
         Assert.Equal(source, wizard.SourcePath);
         return wizard;

@@ -9,7 +9,7 @@ public sealed class AgentIdentityTests : IDisposable
 
     public AgentIdentityTests() => _redirection = AgentIdentity.RedirectTo(_directory);
 
-    private string File => Path.Combine(_directory, "agent.json");
+    private string IdentityFile => Path.Combine(_directory, "agent.json");
 
     public void Dispose()
     {
@@ -24,13 +24,13 @@ public sealed class AgentIdentityTests : IDisposable
 
         Assert.NotEqual(Guid.Empty, identity.InstallId);
         Assert.Null(identity.EffectiveServerUrl);
-        Assert.Contains(identity.InstallId.ToString(), System.IO.File.ReadAllText(File));
+        Assert.Contains(identity.InstallId.ToString(), File.ReadAllText(IdentityFile));
     }
 
     [Fact]
     public void ConfiguredServerGetsAnInstallIdThatIsSavedAndKept()
     {
-        System.IO.File.WriteAllText(File, """{ "serverUrl": "wss://manage.example.test/agent", "customerName": "Acme" }""");
+        File.WriteAllText(IdentityFile, """{ "serverUrl": "wss://manage.example.test/agent", "customerName": "Acme" }""");
 
         var first = AgentIdentity.LoadOrCreate();
         var second = AgentIdentity.LoadOrCreate();
@@ -39,7 +39,7 @@ public sealed class AgentIdentityTests : IDisposable
         Assert.NotEqual(Guid.Empty, first.InstallId);
         Assert.Equal(first, second);
         Assert.Equal("wss://manage.example.test/agent", second.EffectiveServerUrl);
-        Assert.Contains(first.InstallId.ToString(), System.IO.File.ReadAllText(File));
+        Assert.Contains(first.InstallId.ToString(), File.ReadAllText(IdentityFile));
     }
 
     [Theory]
@@ -47,12 +47,12 @@ public sealed class AgentIdentityTests : IDisposable
     [InlineData("ws://manage.example.test/agent")]
     public void UnacceptableServerUrlIsDropped(string url)
     {
-        System.IO.File.WriteAllText(File, $$"""{ "serverUrl": "{{url}}" }""");
+        File.WriteAllText(IdentityFile, $$"""{ "serverUrl": "{{url}}" }""");
 
         var identity = AgentIdentity.LoadOrCreate();
 
         Assert.Null(identity?.EffectiveServerUrl);
-        Assert.DoesNotContain(url, System.IO.File.ReadAllText(File));
+        Assert.DoesNotContain(url, File.ReadAllText(IdentityFile));
     }
 }
 
