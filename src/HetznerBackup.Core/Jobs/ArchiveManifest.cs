@@ -97,7 +97,7 @@ public sealed record ArchiveManifest
   {
     // Folder names look like "2024-05-01T13-45-07-123Z", with dashes in place of colons. Both
     // styles are needed so the parsed time stays UTC and is not shifted to local time.
-    if (!DateTime.TryParseExact(folderName, "yyyy-MM-dd'T'HH-mm-ss-fff'Z'",
+    if (!DateTime.TryParseExact(folderName, JobExecutor.ArchiveFolderFormat,
           System.Globalization.CultureInfo.InvariantCulture,
           System.Globalization.DateTimeStyles.AdjustToUniversal | System.Globalization.DateTimeStyles.AssumeUniversal,
           out var timestamp))

@@ -52,7 +52,7 @@ internal static class ProbeMessages
         }
 
         // Only port 23 gets the speed note; SFTP on 22 falls through to the generic success text.
-        if (target.Protocol == TransferProtocol.Sftp && target.Port == 23)
+        if (target.Protocol == TransferProtocol.Sftp && target.Port == ProtocolCatalog.SftpHighPort.Port)
         {
             return ("Available: SSH support is enabled and the login succeeded.",
                 "This is the fastest option on Hetzner's side.");

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using HetznerBackup.Contracts.Ipc;
 using HetznerBackup.Core;
 using HetznerBackup.Core.Deployment;
 using HetznerBackup.Core.Updates;
@@ -54,8 +55,8 @@ public sealed class UpdaterTests : IDisposable
         start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "HetznerBackup.Updater.dll"));
         foreach (var a in args)
             start.ArgumentList.Add(a);
-        start.Environment["HETZNERBACKUP_DATA_DIR"] = DataDir;
-        start.Environment["HETZNERBACKUP_UPDATE_URL"] = manifestUrl;
+        start.Environment[IpcEndpoint.DataDirectoryVariable] = DataDir;
+        start.Environment[UpdateChannel.ManifestUrlVariable] = manifestUrl;
         start.Environment["TMPDIR"] = TempDir;
         using var p = Process.Start(start)!;
         Assert.True(p.WaitForExit(TimeSpan.FromSeconds(60)));

@@ -105,20 +105,20 @@ public sealed class WorkerFixture : IAsyncLifetime
             Mode = mode, CronExpression = "0 3 * * *", MissedRunPolicy = MissedRunPolicy.SkipToNext,
         };
         change(request);
-        var job = await Client.SaveJobAsync(request, WorkerFixture.Call);
+        var job = await Client.SaveJobAsync(request, Call);
         var live = mode == JobMode.Versioned ? $"jobs/{name}/current" : $"jobs/{name}";
-        return (job, source, Path.Combine(WorkerFixture.StorageBoxRoot, live));
+        return (job, source, Path.Combine(StorageBoxRoot, live));
     }
 
     /// <summary>Starts the job and waits for the run it started to end.</summary>
     public async Task<JobRunInfo> RunAsync(string jobId, bool dryRun = false, bool confirmShrink = false)
     {
-        var before = (await Client.ListRunsAsync(new ListRunsRequest { JobId = jobId }, WorkerFixture.Call)).Runs.Count;
-        var reply = await Client.RunJobNowAsync(new RunJobNowRequest { Id = jobId, DryRun = dryRun, ConfirmSourceShrink = confirmShrink }, WorkerFixture.Call);
+        var before = (await Client.ListRunsAsync(new ListRunsRequest { JobId = jobId }, Call)).Runs.Count;
+        var reply = await Client.RunJobNowAsync(new RunJobNowRequest { Id = jobId, DryRun = dryRun, ConfirmSourceShrink = confirmShrink }, Call);
         Assert.True(reply.Started, reply.Reason);
         for (var attempt = 0; attempt < 300; attempt++)
         {
-            var runs = (await Client.ListRunsAsync(new ListRunsRequest { JobId = jobId }, WorkerFixture.Call)).Runs;
+            var runs = (await Client.ListRunsAsync(new ListRunsRequest { JobId = jobId }, Call)).Runs;
             if (runs.Count > before && runs[0].Status != JobRunStatus.Running)
             {
                 // The scheduler frees the job's slot just after the run is recorded.
