@@ -10,13 +10,13 @@ namespace HetznerBackup.App.Services;
 
 public enum WorkerConnectionState
 {
-    /// <summary>Connected to the current buildnumber.</summary>
+    /// <summary>Connected to a service that speaks this window's protocol version.</summary>
     Connected,
 
     /// <summary>Still trying.</summary>
     Connecting,
 
-    /// <summary>The service is there but belongs to a different buildnumber.</summary>
+    /// <summary>The service is there but speaks a different protocol version.</summary>
     Mismatch,
 
     /// <summary>No service of ours answered.</summary>

@@ -4,7 +4,7 @@ using HetznerBackup.Contracts.V1;
 namespace HetznerBackup.App.ViewModels;
 
 /// <summary>
-/// One protocol probe outcome: the protocol's name, the helper's own sentence, and (when there
+/// One protocol probe outcome: the protocol's name, the worker's own sentence, and (when there
 /// is one) its remediation.
 /// </summary>
 public sealed partial class ProtocolRowViewModel : ViewModelBase

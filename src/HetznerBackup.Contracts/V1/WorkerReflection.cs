@@ -20,7 +20,7 @@ namespace HetznerBackup.Contracts.V1 {
       get { return descriptor; }
     }
     /// <summary>
-    /// In the code shown, this is assigned only in the static constructor, once, before any reader
+    /// This is assigned only in the static constructor, once, before any reader
     /// can see it. Nothing else writes to it. It holds the whole file: the 38 message types, the 10
     /// enums and the WorkerControl service, all looked up by declaration index.
     /// </summary>

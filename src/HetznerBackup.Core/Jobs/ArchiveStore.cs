@@ -167,7 +167,7 @@ public sealed class ArchiveStore
             return;
         }
 
-        // rclone's --files-from takes files only, so each folder is copied on its own; the whole live
+        // rclone's --files-from-raw takes files only, so each folder is copied on its own; the whole live
         // copy of a Mirror is copied as its top-level entries but the archive.
         var folders = new HashSet<string>(StringComparer.Ordinal);
         if (ticked.Count == 0)

@@ -17,7 +17,7 @@ public sealed class WorkerEventHub
     /// <summary>
     /// Small and lossy by design: dashboards want "now", and a client that
     /// cannot keep up loses its oldest events rather than growing an
-    /// unbounded queue on a worker meant to run for weeks (D16).
+    /// unbounded queue on a worker meant to run for weeks.
     /// </summary>
     private const int QueueDepth = 64;
 
@@ -137,7 +137,7 @@ public sealed class WorkerEventHub
     /// owner themselves.
     ///
     /// DeletionThresholdExceeded reads nothing like "failed": the worker stopped the run
-    /// on purpose to protect the destination (D34).
+    /// on purpose to protect the destination.
     /// </summary>
     private static NotificationInfo? Describe(BackupJob job, JobRun run) => run.Status switch
     {
